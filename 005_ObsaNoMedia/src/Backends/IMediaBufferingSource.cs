@@ -1,0 +1,6 @@
+namespace ObsaNo.Media.Backends;
+
+internal interface IMediaBufferingSource
+{
+    bool IsBuffering { get; }
+}

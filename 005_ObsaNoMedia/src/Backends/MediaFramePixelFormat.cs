@@ -1,0 +1,7 @@
+namespace ObsaNo.Media.Backends;
+
+internal enum MediaFramePixelFormat
+{
+    Bgra32,
+    Rgba32
+}

@@ -1,0 +1,7 @@
+namespace ObsaNo.Media.Streaming;
+
+internal interface ILiveSegmenter
+{
+    void Write(ReadOnlySpan<byte> data);
+    void BeginDiscontinuity();
+}

@@ -1,0 +1,3 @@
+namespace ObsaNo.Media.Streaming;
+
+internal enum SegmentFormat { MpegTs, Fmp4 }

@@ -1,0 +1,8 @@
+namespace ObsaNo.Media;
+
+public enum VideoLayoutMode
+{
+    Fit,
+    Fill,
+    Panoramic
+}

@@ -1,0 +1,8 @@
+namespace ObsaNo.XtremeApi.Enum;
+
+public enum XtremeApiActions
+{
+	Authenticate,
+	GetLiveStreams,
+	GetLiveCategories
+}

@@ -1,0 +1,17 @@
+using ObsaNo.DTO.Models.Entities;
+using ObsaNo.DTO.Models.Results;
+using ObsaNo.DTO.Models.Xtreme;
+
+namespace ObsaNo.XtremeApi.Interfaces.Services;
+
+public interface IXtremeService
+{
+	Uri BuildStreamUri(int channelId, string extension);
+
+	Task<PlaylistFetcherResult> GetChannelsAsync(CancellationToken cancellationToken = default);
+}
+
+internal interface IXtremeServiceInternal
+{
+	Task<AuthenticationResponse?> AuthenticateAsync(CancellationToken cancellationToken = default);
+}
