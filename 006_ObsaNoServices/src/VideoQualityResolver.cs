@@ -10,15 +10,15 @@ public sealed class VideoQualityResolver : IVideoQualityResolver
 {
     private static readonly IReadOnlyDictionary<VideoQuality, int> Heights = new Dictionary<VideoQuality, int>
     {
-        { VideoQuality._144p, 144 },
-        { VideoQuality._240p, 240 },
-        { VideoQuality._360p, 360 },
-        { VideoQuality._480p, 480 },
-        { VideoQuality._720p, 720 },
-        { VideoQuality._1080p, 1080 },
-        { VideoQuality._1440p, 1440 },
-        { VideoQuality._2160p, 2160 },
-        { VideoQuality._4320p, 4320 },
+        { VideoQuality.DVD, 144 },
+        { VideoQuality.Cable, 240 },
+        { VideoQuality.LQ, 360 },
+        { VideoQuality.SD, 480 },
+        { VideoQuality.HD, 720 },
+        { VideoQuality.FHD, 1080 },
+        { VideoQuality.QHD, 1440 },
+        { VideoQuality.UHD, 2160 },
+        { VideoQuality.FUHD, 4320 },
     };
 
     public VideoQuality ResolveFromHeight(uint? height)

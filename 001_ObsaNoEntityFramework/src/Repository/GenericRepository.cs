@@ -2,11 +2,12 @@
  * Wraps one EF Core context so entities keyed by an integer Id can be created, updated, deleted
  * and read. Id-based updates run either as one set-based statement or as load, mutate and save in
  * groups of ids. Three update methods share one semaphore, which serializes calls on the same
- * repository instance only. Those three methods empty the change tracker afterward so that later
- * calls read database values.
+ * repository instance only. Those three methods, and the two create methods, leave no entity
+ * tracked afterward so that later calls read database values.
  */
 using ObsaNo.EntityFramework.Interfaces;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Query;
 using ObsaNo.DTO.Interfaces;
 using System;
 using System.Collections.Generic;
@@ -46,12 +47,17 @@ public class GenericRepository<TModel>(AppDbContext dbContext) : IRepository<TMo
             await transaction.RollbackAsync();
             throw;
         }
+        finally
+        {
+            _dbContext.ChangeTracker.Clear();
+        }
     }
 
     public async Task<TModel> CreateAsync(TModel model)
     {
         _dbSet.Add(model);
         await _dbContext.SaveChangesAsync();
+        _dbContext.Entry(model).State = EntityState.Detached;
         return model;
     }
 

@@ -254,8 +254,8 @@ public partial class ChannelsPageViewModel : ViewModelBase, INavigationPage
 
                             match = listContent switch
                             {
-                                ChannelListContent.Individual => !channel.ChannelGroupId.HasValue,
-                                ChannelListContent.Group => channel.ChannelGroupId.HasValue,
+                                ChannelListContent.ChannelsOnly => !channel.ChannelGroupId.HasValue,
+                                ChannelListContent.GroupsOnly => channel.ChannelGroupId.HasValue,
                                 _ => true
                             };
                         return match;
@@ -285,8 +285,8 @@ public partial class ChannelsPageViewModel : ViewModelBase, INavigationPage
     {
         var match = listContent switch
         {
-            ChannelListContent.Individual => !item.IsGroup,
-            ChannelListContent.Group => item.IsGroup,
+            ChannelListContent.ChannelsOnly => !item.IsGroup,
+            ChannelListContent.GroupsOnly => item.IsGroup,
             _ => true
         };
         return match;

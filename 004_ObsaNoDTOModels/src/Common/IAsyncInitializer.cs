@@ -1,0 +1,6 @@
+namespace ObsaNo.Common.Interfaces;
+
+public interface IAsyncInitializer
+{
+	Task InitializeAsync(CancellationToken cancellationToken);
+}

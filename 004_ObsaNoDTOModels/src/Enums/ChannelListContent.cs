@@ -1,0 +1,8 @@
+namespace ObsaNo.DTO.Enums;
+
+public enum ChannelListContent
+{
+	ChannelsAndGroups,
+	ChannelsOnly,
+	GroupsOnly
+}

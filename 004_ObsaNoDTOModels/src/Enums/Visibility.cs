@@ -1,0 +1,7 @@
+namespace ObsaNo.DTO.Enums;
+
+public enum Visibility
+{
+	Visible,
+	Hidden
+}

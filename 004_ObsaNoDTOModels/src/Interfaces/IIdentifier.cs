@@ -1,0 +1,6 @@
+namespace ObsaNo.DTO.Interfaces;
+
+public interface IIdentifier
+{
+	int Id { get; }
+}
