@@ -31,10 +31,20 @@ internal static class MediaBackendFactory
                 return new MediaFoundationMediaBackend();
             }
 
+            if (OperatingSystem.IsLinux())
+            {
+                return new StandInMediaBackend();
+            }
+
             initializationError = $"Video playback is not implemented on {RuntimeInformation.OSDescription} yet.";
         }
         catch (Exception ex)
         {
+            if (OperatingSystem.IsLinux())
+            {
+                return new StandInMediaBackend();
+            }
+
             initializationError = $"Video playback could not start: {ex.Message}";
         }
 

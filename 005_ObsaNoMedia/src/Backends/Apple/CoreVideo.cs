@@ -4,8 +4,8 @@ namespace ObsaNo.Media.Backends.Apple;
 
 internal static class CoreVideo
 {
-    public const uint PixelFormat32Bgra = 1111970369;
-    public const ulong LockReadOnly = 1;
+    public const uint kCVPixelFormatType_32BGRA = 1111970369;
+    public const ulong kCVPixelBufferLock_ReadOnly = 1;
 
     [DllImport("/System/Library/Frameworks/CoreVideo.framework/CoreVideo", EntryPoint = "CVPixelBufferLockBaseAddress")]
     public static extern int CVPixelBufferLockBaseAddress(nint pixelBuffer, ulong lockFlags);

@@ -7,7 +7,9 @@ internal enum StreamKind
     Hevc,
     Mpeg2Video,
     Aac,
+    AacLatm,
     Ac3,
     Eac3,
-    MpegAudio
+    MpegAudio,
+    Mp3
 }

@@ -1,7 +1,5 @@
 namespace ObsaNo.Media.Streaming.Mpeg;
 
-internal enum StreamKind { Unknown, H264, Hevc, Mpeg2Video, Aac, MpegAudio, Ac3, Eac3 }
-
 internal readonly record struct ElementaryStream(int Pid, StreamKind Kind, byte StreamType)
 {
     public bool IsVideo => Kind is StreamKind.H264 or StreamKind.Hevc or StreamKind.Mpeg2Video;
