@@ -1,15 +1,11 @@
 namespace ObsaNo.Media.Streaming;
 
-/// <summary>Reads the parts of an upstream HLS playlist that the probe and the bridge follow.</summary>
+/// <summary>Reads the parts of an upstream HLS playlist that the resolution probe follows.</summary>
 internal static class UpstreamHlsReader
 {
-    internal sealed record Segment(Uri Uri, double Duration, bool Discontinuity);
+    internal sealed record Segment(Uri Uri);
 
-    internal sealed record MediaPlaylist(IReadOnlyList<Segment> Segments, bool HasInitSegment,
-        bool Encrypted, bool Ended, double TargetDuration);
-
-    public static bool IsMasterPlaylist(string text) =>
-        text.Contains("#EXT-X-STREAM-INF:", StringComparison.Ordinal);
+    internal sealed record MediaPlaylist(IReadOnlyList<Segment> Segments, bool HasInitSegment, bool Encrypted);
 
     /// <summary>Non-empty, trimmed lines of a playlist text.</summary>
     public static IReadOnlyList<string> SplitLines(string text) =>
@@ -50,27 +46,14 @@ internal static class UpstreamHlsReader
     public static MediaPlaylist ParseMediaPlaylist(string text, Uri baseUri)
     {
         var segments = new List<Segment>();
-        bool hasInit = false, encrypted = false, ended = false, discontinuity = false;
-        double duration = 0, target = 0;
+        bool hasInit = false, encrypted = false;
         foreach (var line in SplitLines(text))
         {
-            if (line.StartsWith("#EXTINF:", StringComparison.Ordinal))
-                double.TryParse(line[8..].Split(',')[0], System.Globalization.NumberStyles.Float,
-                    System.Globalization.CultureInfo.InvariantCulture, out duration);
-            else if (line.StartsWith("#EXT-X-TARGETDURATION:", StringComparison.Ordinal))
-                double.TryParse(line[22..], System.Globalization.NumberStyles.Float,
-                    System.Globalization.CultureInfo.InvariantCulture, out target);
-            else if (line.StartsWith("#EXT-X-MAP:", StringComparison.Ordinal)) hasInit = true;
+            if (line.StartsWith("#EXT-X-MAP:", StringComparison.Ordinal)) hasInit = true;
             else if (line.StartsWith("#EXT-X-KEY:", StringComparison.Ordinal))
                 encrypted |= ReadAttribute(line, "METHOD") is { } method && method != "NONE";
-            else if (line == "#EXT-X-DISCONTINUITY") discontinuity = true;
-            else if (line == "#EXT-X-ENDLIST") ended = true;
-            else if (!line.StartsWith('#'))
-            {
-                segments.Add(new Segment(new Uri(baseUri, line), duration, discontinuity));
-                discontinuity = false;
-            }
+            else if (!line.StartsWith('#')) segments.Add(new Segment(new Uri(baseUri, line)));
         }
-        return new MediaPlaylist(segments, hasInit, encrypted, ended, target);
+        return new MediaPlaylist(segments, hasInit, encrypted);
     }
 }
