@@ -36,7 +36,7 @@ public static class DynamicDataExtensions
         TParentViewModel parentViewModel,
         Func<TChildViewModel, int> sourceIdSelector,
         out ReadOnlyObservableCollection<TChildViewModel> result)
-        where TParentViewModel : IIdentifier
+        where TParentViewModel : class, IIdentifier
         where TChildViewModel : IIdentifier
     {
         // Switch drops the previous filtered connection, so when Id goes from 3 to 5 the list is

@@ -19,7 +19,6 @@ using ObsaNo.State.Interfaces;
 using ObsaNo.UI.Interfaces.Common;
 using ObsaNo.UI.Interfaces.Navigation;
 using ObsaNo.UI.Interfaces.Services;
-using ObsaNo.UI.ViewModels.Base;
 using ObsaNo.UI.ViewModels.Navigation.Pages;
 using ObsaNo.UI.ViewModels.Entities;
 using Microsoft.EntityFrameworkCore.Query;
@@ -27,6 +26,7 @@ using ReactiveUI;
 using ReactiveUI.SourceGenerators;
 
 namespace ObsaNo.UI.ViewModels.Common;
+using Channel = ObsaNo.DTO.Models.Entities.Channel;
 
 /// <summary>
 /// The channel action menu. The host supplies a delegate to get the menu's targets.

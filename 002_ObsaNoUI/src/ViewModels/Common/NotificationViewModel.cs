@@ -9,7 +9,6 @@ using System;
 using System.Diagnostics.CodeAnalysis;
 using System.Reactive.Linq;
 using ReactiveUI;
-using ReactiveUI.Primitives;
 using ReactiveUI.SourceGenerators;
 
 namespace ObsaNo.UI.ViewModels.Common;
@@ -38,6 +37,7 @@ public partial class NotificationViewModel : ReactiveObject
 
     [ObservableAsProperty]
     private bool _canCancel;
+    public bool CanCancel => _canCancelHelper.Value;
     private readonly ObservableAsPropertyHelper<bool> _canCancelHelper;
 
     /// <summary>

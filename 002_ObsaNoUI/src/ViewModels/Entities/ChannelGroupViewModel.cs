@@ -28,6 +28,7 @@ public partial class ChannelGroupViewModel : ReactiveObject, IChannelListItem, I
 
     [ObservableAsProperty]
     private string _name = string.Empty;
+    public string Name => _nameHelper.Value;
 
     [Reactive(SetModifier = AccessModifier.Private)]
     private int _channelCount;

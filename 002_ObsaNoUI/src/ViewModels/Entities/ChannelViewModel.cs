@@ -18,6 +18,7 @@ using System.Reactive.Linq;
 using ObsaNo.State.Interfaces;
 
 namespace ObsaNo.UI.ViewModels.Entities;
+using Channel = ObsaNo.DTO.Models.Entities.Channel;
 
 public partial class ChannelViewModel : ReactiveObject, ISerializableViewModel<Channel>, IIdentifier, IChannelListItem
 {
@@ -49,6 +50,7 @@ public partial class ChannelViewModel : ReactiveObject, ISerializableViewModel<C
     private Visibility _visibility;
 
     [ObservableAsProperty] private string _groupName;
+    public string GroupName => _groupNameHelper.Value;
     private readonly ObservableAsPropertyHelper<string> _groupNameHelper;
 
     public ChannelViewModel(ISerializableViewModelCache<TagViewModel> tagSerializableViewModelCache,
@@ -64,7 +66,7 @@ public partial class ChannelViewModel : ReactiveObject, ISerializableViewModel<C
         // Each new ChannelGroupId starts a new store watch and Switch drops the previous one, so a
         // move from group 3 to group 5 stops tracking group 3. No group, a removed group, or a
         // group the store has not yet emitted all give a null GroupName.
-        this._groupNameHelper = this.WhenAnyValue(x => x.ChannelGroupId)
+        this._groupNameHelper = Observable.Switch(this.WhenAnyValue(x => x.ChannelGroupId)
             .Select(groupId =>
             {
                 if (!groupId.HasValue) return Observable.Return<string?>(null);
@@ -74,8 +76,7 @@ public partial class ChannelViewModel : ReactiveObject, ISerializableViewModel<C
                     .Select<Change<ChannelGroup,int>, string?>(change =>
                         change.Reason == ChangeReason.Remove ? null : change.Current.Name)
                     .StartWith((string?)null);
-            })
-            .Switch()
+            }))
             .ToProperty(this, x => x.GroupName);
     }
 

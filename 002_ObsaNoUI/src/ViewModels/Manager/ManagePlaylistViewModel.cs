@@ -24,6 +24,7 @@ using ObsaNo.XtremeApi.Interfaces.Factories;
 using ReactiveUI.SourceGenerators;
 
 namespace ObsaNo.UI.ViewModels.Manager;
+using Channel = ObsaNo.DTO.Models.Entities.Channel;
 
 public partial class ManagePlaylistViewModel : ViewModelBase
 {
@@ -145,7 +146,7 @@ public partial class ManagePlaylistViewModel : ViewModelBase
 	/// A null argument means a new playlist. In that case Id is 0, the text fields are empty and
 	/// the source type defaults to M3u.
 	/// </summary>
-	public void Load(PlaylistViewModel? playlistViewModel)
+	public void Load(PlaylistViewModel? playlistViewModel = null)
 	{
 		IsPlaylistNew = playlistViewModel is null;
 		IsSaved = playlistViewModel is not null;

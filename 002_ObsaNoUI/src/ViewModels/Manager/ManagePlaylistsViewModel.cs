@@ -21,6 +21,7 @@ using ReactiveUI;
 using ReactiveUI.SourceGenerators;
 
 namespace ObsaNo.UI.ViewModels.Manager;
+using Channel = ObsaNo.DTO.Models.Entities.Channel;
 
 public partial class ManagePlaylistsViewModel : ViewModelBase
 {

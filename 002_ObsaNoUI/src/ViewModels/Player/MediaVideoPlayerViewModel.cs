@@ -16,6 +16,7 @@ using ReactiveUI;
 using ReactiveUI.SourceGenerators;
 
 namespace ObsaNo.UI.ViewModels.Player;
+using Channel = ObsaNo.DTO.Models.Entities.Channel;
 
 public partial class MediaVideoPlayerViewModel : ViewModelBase
 {
@@ -39,9 +40,11 @@ public partial class MediaVideoPlayerViewModel : ViewModelBase
 
     [ObservableAsProperty]
     private bool _isPlayingGroup;
+    public bool IsPlayingGroup => _isPlayingGroupHelper.Value;
 
     [ObservableAsProperty]
     private string _playingTitle;
+    public string PlayingTitle => _playingTitleHelper.Value;
 
     [Reactive(SetModifier = AccessModifier.Private)]
     private VideoQuality _currentVideoQuality;
@@ -71,7 +74,7 @@ public partial class MediaVideoPlayerViewModel : ViewModelBase
         // gives "News".
         _playingTitleHelper = this.WhenAnyValue(x => x.PlayingChannelViewModel.GroupName,
             x => x.PlayingChannelViewModel.Name)
-            .Select(names => !string.IsNullOrEmpty(names.Item1) ? names.Item1 : names.Item2)
+            .Select(names => !string.IsNullOrEmpty(names.Property1) ? names.Property1 : names.Property2)
             .ToProperty(this, x => x.PlayingTitle);
     }
 

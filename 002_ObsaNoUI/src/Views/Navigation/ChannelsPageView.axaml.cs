@@ -63,7 +63,7 @@ public partial class ChannelsPageView : UserControl
             .WhenAnyValue(x => x.ChannelsPage_SortProperty, x => x.ChannelsPage_SortDescending)
             .ObserveOn(UiScheduler.Instance)
             .Subscribe(sort =>
-                Dispatcher.UIThread.Post(() => RestoreSort(sort.Item1, sort.Item2),
+                Dispatcher.UIThread.Post(() => RestoreSort(sort.Property1, sort.Property2),
                     DispatcherPriority.Background));
     }
 

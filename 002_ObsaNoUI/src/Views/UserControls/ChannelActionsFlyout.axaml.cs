@@ -23,6 +23,8 @@ namespace ObsaNo.UI.Views.UserControls
 
         public ChannelActionsFlyout() => InitializeComponent();
 
+        private void InitializeComponent() => Avalonia.Markup.Xaml.AvaloniaXamlLoader.Load(this);
+
         protected override Avalonia.Controls.Control CreatePresenter()
         {
             var presenter = base.CreatePresenter();

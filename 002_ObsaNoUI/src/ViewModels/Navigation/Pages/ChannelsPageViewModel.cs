@@ -24,6 +24,7 @@ using ObsaNo.UI.ViewModels.Channel;
 using ObsaNo.UI.ViewModels.Common;
 using ObsaNo.UI.ViewModels.Entities;
 using DynamicData;
+using DynamicData.Aggregation;
 using DynamicData.Binding;
 using FluentAvalonia.UI.Controls;
 using ReactiveUI;
@@ -46,9 +47,11 @@ public partial class ChannelsPageViewModel : ViewModelBase, INavigationPage
 
     [ObservableAsProperty]
     private bool _hasHiddenItems;
+    public bool HasHiddenItems => _hasHiddenItemsHelper.Value;
 
     [ObservableAsProperty]
     private bool _isGroupSelected;
+    public bool IsGroupSelected => _isGroupSelectedHelper.Value;
 
     [Reactive]
     private LoadedChannelViewModel _loadedChannelViewModel;
@@ -83,7 +86,7 @@ public partial class ChannelsPageViewModel : ViewModelBase, INavigationPage
 
         // ChannelsExist follows whether the cache holds any channel, whatever the filter shows.
         channelSerializableViewModelCache.Items.Connect().IsNotEmpty().DistinctUntilChanged().ObserveOn(UiScheduler.Instance)
-            .BindTo(this, x => x.ChannelsExist);
+            .Subscribe(exist => ChannelsExist = exist);
 
         // Subscribe to IChannelListItem things
         CreateListItems().Filter(CreateChannelFilter()).ObserveOn(UiScheduler.Instance)

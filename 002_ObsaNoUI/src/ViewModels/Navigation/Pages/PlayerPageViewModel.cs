@@ -9,8 +9,8 @@ namespace ObsaNo.UI.ViewModels.Navigation.Pages;
 
 public class PlayerPageViewModel : INavigationPage
 {
-  public FASymbol Icon => FASymbol.Tv;
-  public FASymbol SelectedIcon => FASymbol.TvFilled;
+  public FASymbol Icon => FASymbol.Video;
+  public FASymbol SelectedIcon => FASymbol.VideoFilled;
   public string Title => "Player";
   public bool IsSelected { get; set; }
 }

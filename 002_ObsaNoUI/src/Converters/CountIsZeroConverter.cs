@@ -1,0 +1,19 @@
+/*
+ * True when a bound count is zero; used as a markup extension, e.g. to open a "nothing here" bar.
+ */
+using System.Globalization;
+using Avalonia.Data.Converters;
+using Avalonia.Markup.Xaml;
+
+namespace ObsaNo.UI.Converters;
+
+public class CountIsZeroConverter : MarkupExtension, IValueConverter
+{
+    public override object ProvideValue(IServiceProvider serviceProvider) => this;
+
+    public object? Convert(object? value, Type targetType, object? parameter, CultureInfo culture) =>
+        value is int count && count == 0;
+
+    public object? ConvertBack(object? value, Type targetType, object? parameter, CultureInfo culture) =>
+        throw new NotSupportedException();
+}

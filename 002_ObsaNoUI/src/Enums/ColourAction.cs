@@ -1,0 +1,13 @@
+/*
+ * The action colour a SymbolContent takes from the Action*Brush resources; None keeps the
+ * foreground.
+ */
+namespace ObsaNo.UI.Enums;
+
+public enum ColourAction
+{
+    None,
+    Add,
+    Edit,
+    Delete
+}
