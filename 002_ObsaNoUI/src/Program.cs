@@ -15,6 +15,7 @@ internal static class Program
         AppBuilder.Configure<App>()
             .UsePlatformDetect()
             .WithInterFont()
+            .WithDataAnnotationsValidation()
             .LogToTrace()
             .UseReactiveUI(_ => { });
 }
