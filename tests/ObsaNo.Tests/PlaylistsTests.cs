@@ -1,0 +1,63 @@
+using System.Reactive.Linq;
+using Avalonia.Headless.XUnit;
+using Microsoft.Extensions.DependencyInjection;
+using ObsaNo.DTO.Enums;
+using ObsaNo.DTO.Models.Entities;
+using ObsaNo.State.Interfaces;
+using ObsaNo.UI.ViewModels.Manager;
+using ObsaNo.UI.ViewModels.Navigation.Pages;
+
+namespace ObsaNo.Tests;
+
+public class PlaylistsTests
+{
+    /// <summary>Adds an Xtreme playlist through the editor, as the Add button does, and downloads its channels.</summary>
+    internal static async Task<(ManagePlaylistsViewModel List, ManagePlaylistViewModel Editor)> AddAndDownloadAsync(
+        IServiceProvider services, StubServer server, string password = "demo")
+    {
+        services.GetRequiredService<PlaylistsPageViewModel>();
+        ManagePlaylistsViewModel list = services.GetRequiredService<ManagePlaylistsViewModel>();
+        ManagePlaylistViewModel editor = services.GetRequiredService<ManagePlaylistViewModel>();
+        await list.AddPlaylistCommand.Execute();
+        editor.Name = "Demo";
+        editor.SourceType = PlaylistSourceType.Xtreme;
+        editor.Source = server.Url.ToString();
+        editor.Username = "demo";
+        editor.Password = password;
+        await editor.SaveCommand.Execute();
+        Assert.True(TestHost.Until(() => list.Playlists.Count == 1));
+
+        list.SelectedPlaylist = list.Playlists[0];
+        await list.GetChannelsCommand.Execute();
+        return (list, editor);
+    }
+
+    [AvaloniaFact]
+    public async Task DownloadingTwiceAddsTheServersChannelsOnce()
+    {
+        using StubServer server = new();
+        await using var services = await TestHost.StartAsync();
+        IStore<Channel> channels = services.GetRequiredService<IStore<Channel>>();
+
+        var (list, editor) = await AddAndDownloadAsync(services, server);
+        Assert.Equal(12, channels.Items.Count);
+        Assert.Equal(12, editor.ChannelCount);
+
+        await list.GetChannelsCommand.Execute();
+        Assert.Equal(12, channels.Items.Count);
+        Assert.Equal(12, editor.ChannelCount);
+        Assert.Contains(channels.Items.Items, c => c.Name == "World News HD" && c.Url == "101" && c.PlaylistId == list.Playlists[0].Id);
+    }
+
+    [AvaloniaFact]
+    public async Task RefusedCredentialsDownloadNothing()
+    {
+        using StubServer server = new();
+        await using var services = await TestHost.StartAsync();
+
+        var (_, editor) = await AddAndDownloadAsync(services, server, password: "wrong");
+
+        Assert.Equal(0, services.GetRequiredService<IStore<Channel>>().Items.Count);
+        Assert.Equal(0, editor.ChannelCount);
+    }
+}

@@ -1,0 +1,35 @@
+using System.Reactive.Linq;
+using Avalonia.Headless.XUnit;
+using Avalonia.Media;
+using Microsoft.Extensions.DependencyInjection;
+using ObsaNo.UI.Interfaces.Services;
+using ObsaNo.UI.ViewModels.Navigation.Pages;
+
+namespace ObsaNo.Tests;
+
+public class SettingsTests
+{
+    [AvaloniaFact]
+    public async Task AChosenPresetIsSavedAndReadOnTheNextStart()
+    {
+        string folder = Directory.CreateTempSubdirectory("obsano").FullName;
+        await using (var services = await TestHost.StartAsync(folder))
+        {
+            SettingsPageViewModel settings = services.GetRequiredService<SettingsPageViewModel>();
+            Assert.True(settings.UseSystemAccentColor);
+            await settings.SelectPresetAccentColorCommand.Execute(Color.Parse("#E81123"));
+            Assert.False(settings.UseSystemAccentColor);
+            Assert.True(TestHost.Until(() => File.Exists(Path.Combine(folder, "config", "ObsaNo", "settings.json"))));
+        }
+
+        await using (var services = await TestHost.StartAsync(folder))
+        {
+            SettingsPageViewModel settings = services.GetRequiredService<SettingsPageViewModel>();
+            Assert.Equal("#E81123", services.GetRequiredService<IAppSettings>().AccentColor);
+            Assert.Equal(Color.Parse("#E81123"), settings.AccentColor);
+
+            settings.UseSystemAccentColor = true;
+            Assert.Null(services.GetRequiredService<IAppSettings>().AccentColor);
+        }
+    }
+}

@@ -1,0 +1,113 @@
+using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
+using Avalonia;
+using Avalonia.Headless;
+using Avalonia.Threading;
+using Microsoft.Extensions.DependencyInjection;
+using ObsaNo.EntityFramework;
+using ObsaNo.Tests;
+using ObsaNo.UI;
+using ObsaNo.UI.IocConfig;
+using ReactiveUI.Avalonia;
+
+[assembly: AvaloniaTestApplication(typeof(TestHost))]
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace ObsaNo.Tests;
+
+/// <summary>Starts the program's own classes the way App does, on a fresh data folder per call.</summary>
+public static class TestHost
+{
+    public static string RepositoryRoot { get; } = FindRoot();
+
+    public static AppBuilder BuildAvaloniaApp()
+    {
+        UseDataFolder(Directory.CreateTempSubdirectory("obsano-app").FullName);
+        return AppBuilder.Configure<App>().UseHeadless(new AvaloniaHeadlessPlatformOptions()).UseReactiveUI(_ => { });
+    }
+
+    /// <summary>Points the program's database and settings.json at the given folder.</summary>
+    public static void UseDataFolder(string root)
+    {
+        // The folders must exist, or the runtime reports no application-data folder at all.
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateDirectory(Path.Combine(root, "data")).FullName);
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateDirectory(Path.Combine(root, "config")).FullName);
+    }
+
+    public static async Task<ServiceProvider> StartAsync(string? dataFolder = null)
+    {
+        UseDataFolder(dataFolder ?? Directory.CreateTempSubdirectory("obsano").FullName);
+        ServiceProvider services = new ServiceCollection().ConfigureServices().BuildServiceProvider();
+        using (IServiceScope scope = services.CreateScope())
+        {
+            scope.ServiceProvider.GetRequiredService<AppDbContext>().Database.EnsureCreated();
+        }
+
+        await services.InitializeServicesAsync();
+        return services;
+    }
+
+    /// <summary>Runs the UI jobs until the condition holds or the time is up.</summary>
+    public static bool Until(Func<bool> condition, int timeoutMs = 15000)
+    {
+        Stopwatch watch = Stopwatch.StartNew();
+        while (!condition())
+        {
+            if (watch.ElapsedMilliseconds > timeoutMs)
+            {
+                return false;
+            }
+
+            Dispatcher.UIThread.RunJobs();
+            Thread.Sleep(20);
+        }
+
+        return true;
+    }
+
+    private static string FindRoot()
+    {
+        DirectoryInfo? directory = new(AppContext.BaseDirectory);
+        while (directory is not null && !File.Exists(Path.Combine(directory.FullName, "ObsaNo.slnx")))
+        {
+            directory = directory.Parent;
+        }
+
+        return directory?.FullName ?? throw new InvalidOperationException("ObsaNo.slnx not found");
+    }
+}
+
+/// <summary>The stand-in Xtream server from stubs/, on a free local port.</summary>
+public sealed class StubServer : IDisposable
+{
+    private readonly Process _process;
+
+    public StubServer()
+    {
+        using (TcpListener probe = new(IPAddress.Loopback, 0))
+        {
+            probe.Start();
+            Port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        }
+
+        _process = Process.Start(new ProcessStartInfo("python3",
+            [Path.Combine(TestHost.RepositoryRoot, "stubs", "xtream", "server.py"), Port.ToString()])
+        {
+            RedirectStandardOutput = true
+        })!;
+        _process.StandardOutput.ReadLine();
+        using TcpClient client = new();
+        for (int attempt = 0; attempt < 50 && !client.Connected; attempt++)
+        {
+            try { client.Connect(IPAddress.Loopback, Port); }
+            catch (SocketException) { Thread.Sleep(100); }
+        }
+    }
+
+    public int Port { get; }
+
+    public Uri Url => new($"http://127.0.0.1:{Port}");
+
+    public void Dispose() => _process.Kill();
+}
