@@ -18,7 +18,7 @@ from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 from urllib.parse import parse_qs, urlsplit
 
 HERE = os.path.dirname(os.path.abspath(__file__))
-SEGMENT_SECONDS = 2
+SEGMENT_SECONDS = 4
 WIDTHS = {240: 426, 360: 640, 480: 854, 720: 1280, 1080: 1920}
 
 

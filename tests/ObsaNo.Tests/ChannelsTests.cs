@@ -2,6 +2,9 @@ using System.Reactive.Linq;
 using Avalonia.Headless.XUnit;
 using Microsoft.Extensions.DependencyInjection;
 using ObsaNo.DTO.Enums;
+using ObsaNo.DTO.Models.Entities;
+using ObsaNo.State.Interfaces;
+using ObsaNo.UI.Interfaces.Services;
 using ObsaNo.UI.ViewModels.Entities;
 using ObsaNo.UI.ViewModels.Navigation.Pages;
 
@@ -33,5 +36,24 @@ public class ChannelsTests
 
         await page.ToggleHiddenChannelsCommand.Execute();
         Assert.True(TestHost.Until(() => page.FilteredItems.Count == 3 && page.HasHiddenItems));
+    }
+
+    [AvaloniaFact]
+    public async Task DetectingQualityStoresTheProbedQualityAndReportsIt()
+    {
+        using StubServer server = new();
+        await using var services = await TestHost.StartAsync();
+        await PlaylistsTests.AddAndDownloadAsync(services, server);
+        IStore<Channel> channels = services.GetRequiredService<IStore<Channel>>();
+        int Id(string url) => channels.Items.Items.Single(c => c.Url == url).Id;
+
+        // 101 is served as 720-line segments, 103 as a master playlist declaring 480 lines.
+        services.GetRequiredService<IQualityDetectionService>().Enqueue([Id("101"), Id("103"), Id("101")]);
+
+        var notifications = services.GetRequiredService<INotificationService>().Notifications;
+        Assert.True(TestHost.Until(() => notifications.Any(n => n.IsCompleted)));
+        Assert.Equal("Quality checked: 2 updated", notifications.Single().Text);
+        Assert.Equal(VideoQuality.HD, channels.Items.Lookup(Id("101")).Value.VideoQuality);
+        Assert.Equal(VideoQuality.SD, channels.Items.Lookup(Id("103")).Value.VideoQuality);
     }
 }

@@ -60,4 +60,25 @@ public class PlaylistsTests
         Assert.Equal(0, services.GetRequiredService<IStore<Channel>>().Items.Count);
         Assert.Equal(0, editor.ChannelCount);
     }
+
+    [AvaloniaFact]
+    public async Task ADownloadAddsNewChannelsRenamesChangedOnesAndKeepsMissingOnes()
+    {
+        using StubServer server = new();
+        await using var services = await TestHost.StartAsync();
+        IStore<Channel> channels = services.GetRequiredService<IStore<Channel>>();
+        var (list, editor) = await AddAndDownloadAsync(services, server);
+        int Id(string url) => channels.Items.Items.Single(c => c.Url == url).Id;
+
+        await channels.UpdateAsync(Id("102"), c => c.Name = "Old Name");
+        await channels.DeleteAsync(Id("103"));
+        await channels.CreateAsync(new Channel { Name = "Gone", Url = "999", PlaylistId = list.Playlists[0].Id });
+        await list.GetChannelsCommand.Execute();
+
+        Assert.Equal("Local News", channels.Items.Lookup(Id("102")).Value.Name);
+        Assert.Equal("Business News", channels.Items.Lookup(Id("103")).Value.Name);
+        Assert.Equal("Gone", channels.Items.Lookup(Id("999")).Value.Name);
+        Assert.Equal(13, channels.Items.Count);
+        Assert.Equal(12, editor.ChannelCount);
+    }
 }
