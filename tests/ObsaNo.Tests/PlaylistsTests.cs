@@ -1,11 +1,18 @@
 using System.Reactive.Linq;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Headless.XUnit;
+using Avalonia.VisualTree;
+using FluentAvalonia.UI.Controls;
 using Microsoft.Extensions.DependencyInjection;
 using ObsaNo.DTO.Enums;
 using ObsaNo.DTO.Models.Entities;
 using ObsaNo.State.Interfaces;
+using ObsaNo.UI.ViewModels;
 using ObsaNo.UI.ViewModels.Manager;
 using ObsaNo.UI.ViewModels.Navigation.Pages;
+using ObsaNo.UI.Views;
 
 namespace ObsaNo.Tests;
 
@@ -29,7 +36,23 @@ public class PlaylistsTests
 
         list.SelectedPlaylist = list.Playlists[0];
         await list.GetChannelsCommand.Execute();
+        CloseDialogs();
         return (list, editor);
+    }
+
+    /// <summary>Closes the dialogs left open, as the progress dialog stays open until the user closes it.</summary>
+    internal static void CloseDialogs()
+    {
+        foreach (Window window in ((IClassicDesktopStyleApplicationLifetime)Application.Current!.ApplicationLifetime!).Windows)
+        {
+            foreach (FAContentDialog dialog in window.GetVisualDescendants().OfType<FAContentDialog>().ToList())
+            {
+                dialog.Hide();
+            }
+        }
+
+        Assert.True(TestHost.Until(() => ((IClassicDesktopStyleApplicationLifetime)Application.Current!.ApplicationLifetime!).Windows
+            .All(window => !window.GetVisualDescendants().OfType<FAContentDialog>().Any())));
     }
 
     [AvaloniaFact]
@@ -80,5 +103,27 @@ public class PlaylistsTests
         Assert.Equal("Gone", channels.Items.Lookup(Id("999")).Value.Name);
         Assert.Equal(13, channels.Items.Count);
         Assert.Equal(12, editor.ChannelCount);
+    }
+
+    [AvaloniaFact]
+    public async Task EditingRenamesAndDeletingRemovesThePlaylistWithItsChannels()
+    {
+        using StubServer server = new();
+        await using var services = await TestHost.StartAsync();
+        MainWindow window = new() { DataContext = services.GetRequiredService<MainWindowViewModel>() };
+        ((IClassicDesktopStyleApplicationLifetime)Application.Current!.ApplicationLifetime!).MainWindow = window;
+        window.Show();
+        var (list, editor) = await AddAndDownloadAsync(services, server);
+
+        await list.EditPlaylistCommand.Execute();
+        editor.Name = "Renamed";
+        await editor.SaveCommand.Execute();
+        Assert.True(TestHost.Until(() => list.Playlists[0].Name == "Renamed"));
+
+        list.SelectedPlaylist = list.Playlists[0];
+        await GroupsTests.AnswerAsync(window, list.DeletePlaylistCommand.Execute(), FAContentDialogResult.Primary);
+        Assert.Empty(services.GetRequiredService<IStore<Playlist>>().Items.Items);
+        Assert.Equal(0, services.GetRequiredService<IStore<Channel>>().Items.Count);
+        window.Close();
     }
 }

@@ -1,6 +1,6 @@
+using Avalonia;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Headless.XUnit;
-using ObsaNo.UI;
 using ObsaNo.UI.ViewModels;
 using ObsaNo.UI.ViewModels.Navigation.Pages;
 using ObsaNo.UI.Views;
@@ -12,11 +12,7 @@ public class StartTests
     [AvaloniaFact]
     public void TheAppOpensItsMainWindowOnThePlayerPageAndFinishesStarting()
     {
-        // The headless session runs App without a desktop lifetime; start one more App with one, as a desktop does.
-        ClassicDesktopStyleApplicationLifetime desktop = new();
-        App app = new() { ApplicationLifetime = desktop };
-        app.Initialize();
-        app.OnFrameworkInitializationCompleted();
+        var desktop = (IClassicDesktopStyleApplicationLifetime)Application.Current!.ApplicationLifetime!;
         MainWindow window = Assert.IsType<MainWindow>(desktop.MainWindow);
         var main = Assert.IsType<MainWindowViewModel>(window.DataContext);
         window.Show();

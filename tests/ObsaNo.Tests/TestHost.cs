@@ -1,7 +1,9 @@
 using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using Avalonia;
+using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Headless;
 using Avalonia.Threading;
 using Microsoft.Extensions.DependencyInjection;
@@ -24,7 +26,11 @@ public static class TestHost
     public static AppBuilder BuildAvaloniaApp()
     {
         UseDataFolder(Directory.CreateTempSubdirectory("obsano-app").FullName);
-        return AppBuilder.Configure<App>().UseHeadless(new AvaloniaHeadlessPlatformOptions()).UseReactiveUI(_ => { });
+        AppBuilder builder = AppBuilder.Configure<App>().UseHeadless(new AvaloniaHeadlessPlatformOptions()).UseReactiveUI(_ => { });
+        // The headless runner only sets an app up; give it the desktop lifetime the program runs under, never started.
+        typeof(AppBuilder).GetField("_lifetime", BindingFlags.NonPublic | BindingFlags.Instance)!
+            .SetValue(builder, new ClassicDesktopStyleApplicationLifetime());
+        return builder;
     }
 
     /// <summary>Points the program's database and settings.json at the given folder.</summary>
