@@ -40,11 +40,6 @@ internal static class MediaBackendFactory
         }
         catch (Exception ex)
         {
-            if (OperatingSystem.IsLinux())
-            {
-                return new StandInMediaBackend();
-            }
-
             initializationError = $"Video playback could not start: {ex.Message}";
         }
 
