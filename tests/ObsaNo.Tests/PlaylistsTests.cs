@@ -70,6 +70,7 @@ public class PlaylistsTests
         Assert.Equal(12, channels.Items.Count);
         Assert.Equal(12, editor.ChannelCount);
         Assert.Contains(channels.Items.Items, c => c.Name == "World News HD" && c.Url == "101" && c.PlaylistId == list.Playlists[0].Id);
+        Assert.NotNull(list.Playlists[0].DateChannelsLastUpdated);
     }
 
     [AvaloniaFact]
@@ -82,6 +83,7 @@ public class PlaylistsTests
 
         Assert.Equal(0, services.GetRequiredService<IStore<Channel>>().Items.Count);
         Assert.Equal(0, editor.ChannelCount);
+        Assert.Null(services.GetRequiredService<IStore<Playlist>>().Items.Items.Single().DateChannelsLastUpdated);
     }
 
     [AvaloniaFact]

@@ -4,8 +4,8 @@
  * a positive Id makes SaveAsync update that playlist instead of creating one, and GetChannelsAsync
  * uses Id to choose which stored channels to compare against. GetChannelsAsync runs inside a
  * progress dialog and fetches channels only for Xtreme sources. DetermineSyncResult sorts the
- * fetched channels into groups, the new and modified ones are written to the channel store, and
- * the dialog shows the counts.
+ * fetched channels into groups, the playlist records when its channels were fetched, the new and
+ * modified ones are written to the channel store, and the dialog shows the counts.
  */
 using System;
 using System.Collections.Generic;
@@ -213,6 +213,7 @@ public partial class ManagePlaylistViewModel : ViewModelBase
 							.ToList() ?? [];
 
 						channelSyncResult = DetermineSyncResult(result.Channels, savedChannels);
+						await _playlistStore.UpdateAsync(Id, playlist => playlist.DateChannelsLastUpdated = DateTime.UtcNow);
 					}
 				}
 
