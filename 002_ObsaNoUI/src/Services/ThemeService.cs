@@ -25,7 +25,7 @@ public class ThemeService : IAsyncInitializer
     public Task InitializeAsync(CancellationToken cancellationToken)
     {
         _appSettings.WhenAnyValue(x => x.AccentColor)
-            .Subscribe(accent => Dispatcher.UIThread.Post(() => ApplyAccentColor(accent)));
+            .Subscribe(accent => Dispatcher.UIThread.Invoke(() => ApplyAccentColor(accent)));
 
         return Task.CompletedTask;
     }
