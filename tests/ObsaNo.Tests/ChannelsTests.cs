@@ -5,7 +5,11 @@ using ObsaNo.DTO.Enums;
 using ObsaNo.DTO.Models.Entities;
 using ObsaNo.State.Interfaces;
 using ObsaNo.UI.Interfaces.Services;
+using Avalonia.VisualTree;
+using ObsaNo.UI.ViewModels;
 using ObsaNo.UI.ViewModels.Entities;
+using ObsaNo.UI.Views;
+using ObsaNo.UI.Views.UserControls;
 using ObsaNo.UI.ViewModels.Navigation.Pages;
 
 namespace ObsaNo.Tests;
@@ -55,5 +59,29 @@ public class ChannelsTests
         Assert.Equal("Quality checked: 2 updated", notifications.Single().Text);
         Assert.Equal(VideoQuality.HD, channels.Items.Lookup(Id("101")).Value.VideoQuality);
         Assert.Equal(VideoQuality.SD, channels.Items.Lookup(Id("103")).Value.VideoQuality);
+    }
+
+    [AvaloniaFact]
+    public async Task RowsSelectedInTheGridBecomeTheActionsTargets()
+    {
+        using StubServer server = new();
+        await using var services = await TestHost.StartAsync();
+        MainWindowViewModel main = services.GetRequiredService<MainWindowViewModel>();
+        MainWindow window = new() { DataContext = main };
+        window.Show();
+        await PlaylistsTests.AddAndDownloadAsync(services, server);
+        ChannelsPageViewModel page = services.GetRequiredService<ChannelsPageViewModel>();
+        main.SelectedNavigationItem = page;
+
+        ChannelsGrid? grid = null;
+        Assert.True(TestHost.Until(() => (grid = window.GetVisualDescendants().OfType<ChannelsGrid>().FirstOrDefault()) is { ItemsSource: not null }
+                                         && page.FilteredItems.Count == 12));
+        grid!.SelectedItems.Add(page.FilteredItems[0]);
+        grid.SelectedItems.Add(page.FilteredItems[1]);
+
+        Assert.Equal(2, page.SelectedItems.Count);
+        page.Actions.Refresh();
+        Assert.True(page.Actions.IsMultiple);
+        window.Close();
     }
 }
