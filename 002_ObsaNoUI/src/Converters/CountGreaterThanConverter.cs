@@ -2,6 +2,7 @@
  * True when a bound count is greater than the parameter, or than zero when no parameter is given.
  */
 using System.Globalization;
+using Avalonia.Data;
 using Avalonia.Data.Converters;
 using Avalonia.Markup.Xaml;
 
@@ -14,6 +15,7 @@ public class CountGreaterThanConverter : MarkupExtension, IValueConverter
     public object? Convert(object? value, Type targetType, object? parameter, CultureInfo culture) =>
         value is int count && count > System.Convert.ToInt32(parameter ?? 0, CultureInfo.InvariantCulture);
 
+    /// <summary>Shown values are not written back.</summary>
     public object? ConvertBack(object? value, Type targetType, object? parameter, CultureInfo culture) =>
-        throw new NotSupportedException();
+        BindingOperations.DoNothing;
 }

@@ -2,6 +2,7 @@
  * True when a bound count is zero; used as a markup extension, e.g. to open a "nothing here" bar.
  */
 using System.Globalization;
+using Avalonia.Data;
 using Avalonia.Data.Converters;
 using Avalonia.Markup.Xaml;
 
@@ -14,6 +15,7 @@ public class CountIsZeroConverter : MarkupExtension, IValueConverter
     public object? Convert(object? value, Type targetType, object? parameter, CultureInfo culture) =>
         value is int count && count == 0;
 
+    /// <summary>Shown values are not written back.</summary>
     public object? ConvertBack(object? value, Type targetType, object? parameter, CultureInfo culture) =>
-        throw new NotSupportedException();
+        BindingOperations.DoNothing;
 }

@@ -3,6 +3,7 @@
  * for no date.
  */
 using System.Globalization;
+using Avalonia.Data;
 using Avalonia.Data.Converters;
 using Avalonia.Markup.Xaml;
 
@@ -29,6 +30,7 @@ public class DateTimeToRelativeStringConverter : MarkupExtension, IValueConverte
 
     private static string Ago(int count, string unit) => $"{count} {unit}{(count == 1 ? "" : "s")} ago";
 
+    /// <summary>Shown values are not written back.</summary>
     public object? ConvertBack(object? value, Type targetType, object? parameter, CultureInfo culture) =>
-        throw new NotSupportedException();
+        BindingOperations.DoNothing;
 }

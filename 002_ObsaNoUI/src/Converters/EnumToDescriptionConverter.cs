@@ -4,6 +4,7 @@
 using System.ComponentModel;
 using System.Globalization;
 using System.Reflection;
+using Avalonia.Data;
 using Avalonia.Data.Converters;
 using Avalonia.Markup.Xaml;
 
@@ -19,6 +20,7 @@ public class EnumToDescriptionConverter : MarkupExtension, IValueConverter
               ?? enumValue.ToString()
             : value;
 
+    /// <summary>Shown values are not written back.</summary>
     public object? ConvertBack(object? value, Type targetType, object? parameter, CultureInfo culture) =>
-        throw new NotSupportedException();
+        BindingOperations.DoNothing;
 }
