@@ -67,8 +67,7 @@ public class ChannelsTests
         using StubServer server = new();
         await using var services = await TestHost.StartAsync();
         MainWindowViewModel main = services.GetRequiredService<MainWindowViewModel>();
-        MainWindow window = new() { DataContext = main };
-        window.Show();
+        MainWindow window = TestHost.ShowMainWindow(services);
         await PlaylistsTests.AddAndDownloadAsync(services, server);
         ChannelsPageViewModel page = services.GetRequiredService<ChannelsPageViewModel>();
         main.SelectedNavigationItem = page;

@@ -1,15 +1,12 @@
 using System.Reactive.Linq;
 using System.Reactive.Threading.Tasks;
-using Avalonia;
 using Avalonia.Controls;
-using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Headless.XUnit;
 using Avalonia.VisualTree;
 using FluentAvalonia.UI.Controls;
 using Microsoft.Extensions.DependencyInjection;
 using ObsaNo.DTO.Models.Entities;
 using ObsaNo.State.Interfaces;
-using ObsaNo.UI.ViewModels;
 using ObsaNo.UI.ViewModels.Entities;
 using ObsaNo.UI.ViewModels.Navigation.Pages;
 using ObsaNo.UI.Views;
@@ -39,9 +36,7 @@ public class GroupsTests
     {
         using StubServer server = new();
         await using var services = await TestHost.StartAsync();
-        MainWindow window = new() { DataContext = services.GetRequiredService<MainWindowViewModel>() };
-        ((IClassicDesktopStyleApplicationLifetime)Application.Current!.ApplicationLifetime!).MainWindow = window;
-        window.Show();
+        MainWindow window = TestHost.ShowMainWindow(services);
         ChannelsPageViewModel page = services.GetRequiredService<ChannelsPageViewModel>();
         await PlaylistsTests.AddAndDownloadAsync(services, server);
         Assert.True(TestHost.Until(() => page.FilteredItems.Count == 12));

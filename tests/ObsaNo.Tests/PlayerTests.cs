@@ -25,8 +25,7 @@ public class PlayerTests
         using StubServer server = new();
         await using var services = await TestHost.StartAsync();
         MainWindowViewModel main = services.GetRequiredService<MainWindowViewModel>();
-        MainWindow window = new() { DataContext = main };
-        window.Show();
+        MainWindow window = TestHost.ShowMainWindow(services);
         await PlaylistsTests.AddAndDownloadAsync(services, server);
         IStore<Channel> channels = services.GetRequiredService<IStore<Channel>>();
         int id = channels.Items.Items.Single(c => c.Url == "101").Id;

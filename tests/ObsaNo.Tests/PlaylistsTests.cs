@@ -1,7 +1,5 @@
 using System.Reactive.Linq;
-using Avalonia;
 using Avalonia.Controls;
-using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Headless.XUnit;
 using Avalonia.VisualTree;
 using FluentAvalonia.UI.Controls;
@@ -9,7 +7,6 @@ using Microsoft.Extensions.DependencyInjection;
 using ObsaNo.DTO.Enums;
 using ObsaNo.DTO.Models.Entities;
 using ObsaNo.State.Interfaces;
-using ObsaNo.UI.ViewModels;
 using ObsaNo.UI.ViewModels.Manager;
 using ObsaNo.UI.ViewModels.Navigation.Pages;
 using ObsaNo.UI.Views;
@@ -43,7 +40,7 @@ public class PlaylistsTests
     /// <summary>Closes the dialogs left open, as the progress dialog stays open until the user closes it.</summary>
     internal static void CloseDialogs()
     {
-        foreach (Window window in ((IClassicDesktopStyleApplicationLifetime)Application.Current!.ApplicationLifetime!).Windows)
+        foreach (Window window in TestHost.Desktop.Windows)
         {
             foreach (FAContentDialog dialog in window.GetVisualDescendants().OfType<FAContentDialog>().ToList())
             {
@@ -51,7 +48,7 @@ public class PlaylistsTests
             }
         }
 
-        Assert.True(TestHost.Until(() => ((IClassicDesktopStyleApplicationLifetime)Application.Current!.ApplicationLifetime!).Windows
+        Assert.True(TestHost.Until(() => TestHost.Desktop.Windows
             .All(window => !window.GetVisualDescendants().OfType<FAContentDialog>().Any())));
     }
 
@@ -112,9 +109,7 @@ public class PlaylistsTests
     {
         using StubServer server = new();
         await using var services = await TestHost.StartAsync();
-        MainWindow window = new() { DataContext = services.GetRequiredService<MainWindowViewModel>() };
-        ((IClassicDesktopStyleApplicationLifetime)Application.Current!.ApplicationLifetime!).MainWindow = window;
-        window.Show();
+        MainWindow window = TestHost.ShowMainWindow(services);
         var (list, editor) = await AddAndDownloadAsync(services, server);
 
         await list.EditPlaylistCommand.Execute();

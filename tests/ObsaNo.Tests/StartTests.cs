@@ -1,5 +1,3 @@
-using Avalonia;
-using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Headless.XUnit;
 using ObsaNo.UI.ViewModels;
 using ObsaNo.UI.ViewModels.Navigation.Pages;
@@ -12,7 +10,7 @@ public class StartTests
     [AvaloniaFact]
     public void TheAppOpensItsMainWindowOnThePlayerPageAndFinishesStarting()
     {
-        var desktop = (IClassicDesktopStyleApplicationLifetime)Application.Current!.ApplicationLifetime!;
+        var desktop = TestHost.Desktop;
         MainWindow window = Assert.IsType<MainWindow>(desktop.MainWindow);
         var main = Assert.IsType<MainWindowViewModel>(window.DataContext);
         window.Show();

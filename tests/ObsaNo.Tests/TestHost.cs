@@ -11,6 +11,8 @@ using ObsaNo.EntityFramework;
 using ObsaNo.Tests;
 using ObsaNo.UI;
 using ObsaNo.UI.IocConfig;
+using ObsaNo.UI.ViewModels;
+using ObsaNo.UI.Views;
 using ReactiveUI.Avalonia;
 
 [assembly: AvaloniaTestApplication(typeof(TestHost))]
@@ -52,6 +54,18 @@ public static class TestHost
 
         await services.InitializeServicesAsync();
         return services;
+    }
+
+    public static IClassicDesktopStyleApplicationLifetime Desktop =>
+        (IClassicDesktopStyleApplicationLifetime)Application.Current!.ApplicationLifetime!;
+
+    /// <summary>Shows the main window over the given container as the desktop's main window, where dialogs open.</summary>
+    public static MainWindow ShowMainWindow(IServiceProvider services)
+    {
+        MainWindow window = new() { DataContext = services.GetRequiredService<MainWindowViewModel>() };
+        Desktop.MainWindow = window;
+        window.Show();
+        return window;
     }
 
     /// <summary>Runs the UI jobs until the condition holds or the time is up.</summary>
