@@ -1,7 +1,9 @@
 /*
  * Finds the view of a view model by name (PlaylistsPageViewModel -> PlaylistsPageView) among this
  * assembly's controls and takes the view from the container, where the pages and playlist views
- * are registered.
+ * are registered. Those views are kept between visits, so each is given its view model as its own
+ * data context: an inherited one would go null while the view is off screen, and its bindings would
+ * clear the view model's state, such as the selected channel.
  */
 using Avalonia.Controls;
 using Avalonia.Controls.Templates;
@@ -40,6 +42,14 @@ public class ViewLocator : IDataTemplate
     public bool Match(object? data) => FindViewType(data) is { } viewType
                                        && _serviceProvider.GetService(viewType) is not null;
 
-    public Control? Build(object? param) =>
-        FindViewType(param) is { } viewType ? (Control?)_serviceProvider.GetService(viewType) : null;
+    public Control? Build(object? param)
+    {
+        if (FindViewType(param) is not { } viewType || _serviceProvider.GetService(viewType) is not Control view)
+        {
+            return null;
+        }
+
+        view.DataContext = param;
+        return view;
+    }
 }

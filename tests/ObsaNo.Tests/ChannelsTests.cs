@@ -1,10 +1,12 @@
 using System.Reactive.Linq;
+using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Microsoft.Extensions.DependencyInjection;
 using ObsaNo.DTO.Enums;
 using ObsaNo.DTO.Models.Entities;
 using ObsaNo.State.Interfaces;
 using ObsaNo.UI.Interfaces.Services;
+using Avalonia.Threading;
 using Avalonia.VisualTree;
 using ObsaNo.UI.ViewModels;
 using ObsaNo.UI.ViewModels.Entities;
@@ -81,6 +83,38 @@ public class ChannelsTests
         Assert.Equal(2, page.SelectedItems.Count);
         page.Actions.Refresh();
         Assert.True(page.Actions.IsMultiple);
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task TheChosenRowStaysSelectedAfterAnotherPageIsVisited()
+    {
+        using StubServer server = new();
+        await using var services = await TestHost.StartAsync();
+        MainWindowViewModel main = services.GetRequiredService<MainWindowViewModel>();
+        MainWindow window = TestHost.ShowMainWindow(services);
+        await PlaylistsTests.AddAndDownloadAsync(services, server);
+        ChannelsPageViewModel page = services.GetRequiredService<ChannelsPageViewModel>();
+        main.SelectedNavigationItem = page;
+        page.AppSettings.ChannelsPage_SortProperty = "VideoQuality";
+
+        ChannelsGrid? grid = null;
+        Assert.True(TestHost.Until(() => (grid = window.GetVisualDescendants().OfType<ChannelsGrid>().FirstOrDefault()) is { ItemsSource: not null }
+                                         && page.FilteredItems.Count == 12));
+        var chosen = page.FilteredItems.Single(i => i.Name == "Sports Two");
+        grid!.SelectedItem = chosen;
+        Assert.True(TestHost.Until(() => page.AppSettings.ChannelsPage_SelectedChannelId == chosen.PlaybackChannel.Id));
+
+        // The page's view leaves the window and comes back.
+        main.SelectedNavigationItem = services.GetRequiredService<PlaylistsPageViewModel>();
+        Assert.True(TestHost.Until(() => TopLevel.GetTopLevel(grid) is null));
+        main.SelectedNavigationItem = page;
+        Assert.True(TestHost.Until(() => TopLevel.GetTopLevel(grid) is not null));
+        Dispatcher.UIThread.RunJobs();
+
+        Assert.Same(chosen, page.SelectedItem);
+        Assert.Same(chosen, grid.SelectedItem);
+        Assert.Equal(chosen.PlaybackChannel.Id, page.AppSettings.ChannelsPage_SelectedChannelId);
         window.Close();
     }
 }

@@ -62,4 +62,31 @@ public class GroupsTests
         Assert.True(TestHost.Until(() => page.FilteredItems.Count == 12));
         window.Close();
     }
+
+    [AvaloniaFact]
+    public async Task TheGroupPanelShowsTheGroupsChannelAfterAnotherChannelWasShown()
+    {
+        using StubServer server = new();
+        await using var services = await TestHost.StartAsync();
+        MainWindow window = TestHost.ShowMainWindow(services);
+        ChannelsPageViewModel page = services.GetRequiredService<ChannelsPageViewModel>();
+        await PlaylistsTests.AddAndDownloadAsync(services, server);
+        Assert.True(TestHost.Until(() => page.FilteredItems.Count == 12));
+        foreach (var item in page.FilteredItems.Where(i => i.Name.StartsWith("Sports")).ToList())
+        {
+            page.SelectedItems.Add(item);
+        }
+
+        await AnswerAsync(window, page.Actions.AddToGroupCommand.Execute(), FAContentDialogResult.Primary, "Sports");
+        Assert.True(TestHost.Until(() => page.FilteredItems.Count == 11));
+        ChannelGroupViewModel group = page.FilteredItems.OfType<ChannelGroupViewModel>().Single();
+
+        page.SelectedItem = group;
+        page.SelectedItem = page.FilteredItems.Single(i => i.Name == "Classic Movies");
+        page.SelectedItem = group;
+
+        Assert.Contains(page.LoadedGroupViewModel.SelectedChannel, group.Channels);
+        Assert.Same(page.LoadedGroupViewModel.SelectedChannel, page.LoadedGroupViewModel.LoadedChannel.Channel);
+        window.Close();
+    }
 }

@@ -1,8 +1,8 @@
 /*
  * Shows one channel group and passes the selected channel on to the nested channel view. LoadGroup
- * sets the group and selects its playback channel. The subscription below then loads that channel
- * into LoadedChannel. When the actions report deleted groups, both the group and the selection are
- * cleared.
+ * sets the group, selects its playback channel and loads the selected channel into LoadedChannel,
+ * which the channels page shares. Later selections in the group are loaded by the subscription
+ * below. When the actions report deleted groups, both the group and the selection are cleared.
  */
 using System;
 using System.Reactive;
@@ -60,8 +60,9 @@ public partial class LoadedGroupViewModel : ViewModelBase
     {
         Group = group;
 
-        // Goes through the SelectedChannel setter, so the subscription above also loads this
-        // channel.
+        // The setter raises nothing when the group's channel is already selected, while the shared
+        // LoadedChannel may show another channel since, so the channel is loaded here as well.
         SelectedChannel = group.PlaybackChannel;
+        LoadedChannel.LoadChannel(SelectedChannel);
     }
 }
