@@ -18,6 +18,15 @@ namespace ObsaNo.Tests;
 
 public class ChannelsTests
 {
+    /// <summary>Waits until the window shows the channels page's grid over all 12 downloaded channels.</summary>
+    private static ChannelsGrid ShownGrid(MainWindow window, ChannelsPageViewModel page)
+    {
+        ChannelsGrid? grid = null;
+        Assert.True(TestHost.Until(() => (grid = window.GetVisualDescendants().OfType<ChannelsGrid>().FirstOrDefault()) is { ItemsSource: not null }
+                                         && page.FilteredItems.Count == 12));
+        return grid!;
+    }
+
     [AvaloniaFact]
     public async Task SearchKeepsTheBestMatchesAndHiddenChannelsLeaveTheList()
     {
@@ -74,10 +83,8 @@ public class ChannelsTests
         ChannelsPageViewModel page = services.GetRequiredService<ChannelsPageViewModel>();
         main.SelectedNavigationItem = page;
 
-        ChannelsGrid? grid = null;
-        Assert.True(TestHost.Until(() => (grid = window.GetVisualDescendants().OfType<ChannelsGrid>().FirstOrDefault()) is { ItemsSource: not null }
-                                         && page.FilteredItems.Count == 12));
-        grid!.SelectedItems.Add(page.FilteredItems[0]);
+        ChannelsGrid grid = ShownGrid(window, page);
+        grid.SelectedItems.Add(page.FilteredItems[0]);
         grid.SelectedItems.Add(page.FilteredItems[1]);
 
         Assert.Equal(2, page.SelectedItems.Count);
@@ -98,11 +105,9 @@ public class ChannelsTests
         main.SelectedNavigationItem = page;
         page.AppSettings.ChannelsPage_SortProperty = "VideoQuality";
 
-        ChannelsGrid? grid = null;
-        Assert.True(TestHost.Until(() => (grid = window.GetVisualDescendants().OfType<ChannelsGrid>().FirstOrDefault()) is { ItemsSource: not null }
-                                         && page.FilteredItems.Count == 12));
+        ChannelsGrid grid = ShownGrid(window, page);
         var chosen = page.FilteredItems.Single(i => i.Name == "Sports Two");
-        grid!.SelectedItem = chosen;
+        grid.SelectedItem = chosen;
         Assert.True(TestHost.Until(() => page.AppSettings.ChannelsPage_SelectedChannelId == chosen.PlaybackChannel.Id));
 
         // The page's view leaves the window and comes back.

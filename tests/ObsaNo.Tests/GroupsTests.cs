@@ -31,6 +31,19 @@ public class GroupsTests
         await running;
     }
 
+    /// <summary>Puts the two channels whose names hold the given word into a new group through the dialog.</summary>
+    private static async Task<ChannelGroupViewModel> GroupAsync(Window window, ChannelsPageViewModel page, string word, string groupName)
+    {
+        foreach (var item in page.FilteredItems.Where(i => i.Name.Contains(word)).ToList())
+        {
+            page.SelectedItems.Add(item);
+        }
+
+        await AnswerAsync(window, page.Actions.AddToGroupCommand.Execute(), FAContentDialogResult.Primary, groupName);
+        Assert.True(TestHost.Until(() => page.FilteredItems.Count == 11));
+        return page.FilteredItems.OfType<ChannelGroupViewModel>().Single();
+    }
+
     [AvaloniaFact]
     public async Task ChannelsAreGroupedTheGroupRenamedAndDeletedThroughTheDialogs()
     {
@@ -42,14 +55,7 @@ public class GroupsTests
         Assert.True(TestHost.Until(() => page.FilteredItems.Count == 12));
         IStore<ChannelGroup> groups = services.GetRequiredService<IStore<ChannelGroup>>();
 
-        foreach (var item in page.FilteredItems.Where(i => i.Name.Contains("Kids")).ToList())
-        {
-            page.SelectedItems.Add(item);
-        }
-
-        await AnswerAsync(window, page.Actions.AddToGroupCommand.Execute(), FAContentDialogResult.Primary, "Children");
-        Assert.True(TestHost.Until(() => page.FilteredItems.Count == 11));
-        ChannelGroupViewModel group = page.FilteredItems.OfType<ChannelGroupViewModel>().Single();
+        ChannelGroupViewModel group = await GroupAsync(window, page, "Kids", "Children");
         Assert.Equal(("Children", 2), (group.Name, group.ChannelCount));
 
         page.SelectedItems.Clear();
@@ -72,14 +78,7 @@ public class GroupsTests
         ChannelsPageViewModel page = services.GetRequiredService<ChannelsPageViewModel>();
         await PlaylistsTests.AddAndDownloadAsync(services, server);
         Assert.True(TestHost.Until(() => page.FilteredItems.Count == 12));
-        foreach (var item in page.FilteredItems.Where(i => i.Name.StartsWith("Sports")).ToList())
-        {
-            page.SelectedItems.Add(item);
-        }
-
-        await AnswerAsync(window, page.Actions.AddToGroupCommand.Execute(), FAContentDialogResult.Primary, "Sports");
-        Assert.True(TestHost.Until(() => page.FilteredItems.Count == 11));
-        ChannelGroupViewModel group = page.FilteredItems.OfType<ChannelGroupViewModel>().Single();
+        ChannelGroupViewModel group = await GroupAsync(window, page, "Sports", "Sports");
 
         page.SelectedItem = group;
         page.SelectedItem = page.FilteredItems.Single(i => i.Name == "Classic Movies");
