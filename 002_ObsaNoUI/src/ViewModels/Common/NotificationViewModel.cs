@@ -36,9 +36,7 @@ public partial class NotificationViewModel : ReactiveObject
     private string _text;
 
     [ObservableAsProperty]
-    private bool _canCancel;
-    public bool CanCancel => _canCancelHelper.Value;
-    private readonly ObservableAsPropertyHelper<bool> _canCancelHelper;
+    public partial bool CanCancel { get; }
 
     /// <summary>
     /// Initializes a new instance of the <see cref="NotificationViewModel"/> class.

@@ -27,8 +27,7 @@ public partial class ChannelGroupViewModel : ReactiveObject, IChannelListItem, I
     private readonly ReadOnlyObservableCollection<ChannelViewModel> _channels;
 
     [ObservableAsProperty]
-    private string _name = string.Empty;
-    public string Name => _nameHelper.Value;
+    public partial string Name { get; }
 
     [Reactive(SetModifier = AccessModifier.Private)]
     private int _channelCount;
@@ -50,8 +49,6 @@ public partial class ChannelGroupViewModel : ReactiveObject, IChannelListItem, I
 
     [Reactive(SetModifier = AccessModifier.Private)]
     private Visibility _visibility;
-
-    private readonly ObservableAsPropertyHelper<string> _nameHelper;
 
     public ChannelGroupViewModel(int id, IObservableCache<ChannelViewModel, int> members,
         IStore<ChannelGroup> channelGroupStore)

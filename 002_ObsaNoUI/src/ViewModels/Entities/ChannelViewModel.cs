@@ -49,9 +49,7 @@ public partial class ChannelViewModel : ReactiveObject, ISerializableViewModel<C
     [Reactive(SetModifier = AccessModifier.Private)]
     private Visibility _visibility;
 
-    [ObservableAsProperty] private string _groupName;
-    public string GroupName => _groupNameHelper.Value;
-    private readonly ObservableAsPropertyHelper<string> _groupNameHelper;
+    [ObservableAsProperty] public partial string GroupName { get; }
 
     public ChannelViewModel(ISerializableViewModelCache<TagViewModel> tagSerializableViewModelCache,
         IStore<ChannelTag> channelTagStore, IStore<ChannelGroup> channelGroupStore)

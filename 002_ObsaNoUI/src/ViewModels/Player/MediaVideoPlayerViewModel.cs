@@ -39,17 +39,13 @@ public partial class MediaVideoPlayerViewModel : ViewModelBase
     private bool _isVideoViewVisible;
 
     [ObservableAsProperty]
-    private bool _isPlayingGroup;
-    public bool IsPlayingGroup => _isPlayingGroupHelper.Value;
+    public partial bool IsPlayingGroup { get; }
 
     [ObservableAsProperty]
-    private string _playingTitle;
-    public string PlayingTitle => _playingTitleHelper.Value;
+    public partial string PlayingTitle { get; }
 
     [Reactive(SetModifier = AccessModifier.Private)]
     private VideoQuality _currentVideoQuality;
-    private readonly ObservableAsPropertyHelper<bool> _isPlayingGroupHelper;
-    private readonly ObservableAsPropertyHelper<string> _playingTitleHelper;
 
     public MediaVideoPlayerViewModel(ISerializableViewModelCache<ChannelViewModel> channelSerializableViewModelCache,
         IStore<Channel> channelStore, IChannelUrlBuilder channelUrlBuilder, IVideoQualityResolver videoQualityResolver,

@@ -46,12 +46,10 @@ public partial class ChannelsPageViewModel : ViewModelBase, INavigationPage
     private ReadOnlyObservableCollection<IChannelListItem> _filteredItems;
 
     [ObservableAsProperty]
-    private bool _hasHiddenItems;
-    public bool HasHiddenItems => _hasHiddenItemsHelper.Value;
+    public partial bool HasHiddenItems { get; }
 
     [ObservableAsProperty]
-    private bool _isGroupSelected;
-    public bool IsGroupSelected => _isGroupSelectedHelper.Value;
+    public partial bool IsGroupSelected { get; }
 
     [Reactive]
     private LoadedChannelViewModel _loadedChannelViewModel;
@@ -63,8 +61,6 @@ public partial class ChannelsPageViewModel : ViewModelBase, INavigationPage
     private ObservableCollection<IChannelListItem> _selectedItems = new();
 
     private bool _canExecute = true;
-    private readonly ObservableAsPropertyHelper<bool> _hasHiddenItemsHelper;
-    private readonly ObservableAsPropertyHelper<bool> _isGroupSelectedHelper;
     private bool _selectionRestored;
 
     public ChannelsPageViewModel(IAppInitializationService appInitializationService, IAppSettings appSettings,
