@@ -17,9 +17,20 @@ public class SettingsTests
         {
             SettingsPageViewModel settings = services.GetRequiredService<SettingsPageViewModel>();
             Assert.True(settings.UseSystemAccentColor);
-            await settings.SelectPresetAccentColorCommand.Execute(Color.Parse("#E81123"));
+            await settings.SelectPresetAccentColorCommand.Execute(Color.Parse("#0078D4"));
             Assert.False(settings.UseSystemAccentColor);
-            Assert.True(TestHost.Until(() => File.Exists(Path.Combine(folder, "config", "ObsaNo", "settings.json"))));
+            string file = Path.Combine(folder, "config", "ObsaNo", "settings.json");
+            Assert.True(TestHost.Until(() => File.Exists(file)));
+
+            // A change saved while another process holds the file is skipped, and later changes are still saved.
+            using (new FileStream(file, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+            {
+                await settings.SelectPresetAccentColorCommand.Execute(Color.Parse("#FF8C00"));
+                Thread.Sleep(600);
+            }
+
+            await settings.SelectPresetAccentColorCommand.Execute(Color.Parse("#E81123"));
+            Assert.True(TestHost.Until(() => File.ReadAllText(file).Contains("#E81123")));
         }
 
         await using (var services = await TestHost.StartAsync(folder))

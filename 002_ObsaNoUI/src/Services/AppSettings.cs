@@ -53,7 +53,21 @@ public partial class AppSettings : ReactiveObject, IAppSettings
         // file once after the last keystroke.
         this.WhenAnyPropertyChanged()
             .Throttle(TimeSpan.FromMilliseconds(250))
-            .Subscribe(_ => Save());
+            .Subscribe(_ =>
+            {
+                // A locked file or a folder that can't be written skips this write; the next
+                // change writes the whole snapshot again.
+                try
+                {
+                    Save();
+                }
+                catch (IOException)
+                {
+                }
+                catch (UnauthorizedAccessException)
+                {
+                }
+            });
 
         return Task.CompletedTask;
     }
