@@ -33,7 +33,7 @@ public class ChannelsTests
         using StubServer server = new();
         await using var services = await TestHost.StartAsync();
         ChannelsPageViewModel page = services.GetRequiredService<ChannelsPageViewModel>();
-        await PlaylistsTests.AddAndDownloadAsync(services, server);
+        await PlaylistsTests.AddAndDownloadAsync(services, server.Url);
         Assert.True(TestHost.Until(() => page.FilteredItems.Count == 12));
 
         // "news" is a whole name word of three channels; "Weather Now" only shares letters.
@@ -58,7 +58,7 @@ public class ChannelsTests
     {
         using StubServer server = new();
         await using var services = await TestHost.StartAsync();
-        await PlaylistsTests.AddAndDownloadAsync(services, server);
+        await PlaylistsTests.AddAndDownloadAsync(services, server.Url);
         IStore<Channel> channels = services.GetRequiredService<IStore<Channel>>();
         int Id(string url) => channels.Items.Items.Single(c => c.Url == url).Id;
 
@@ -79,7 +79,7 @@ public class ChannelsTests
         await using var services = await TestHost.StartAsync();
         MainWindowViewModel main = services.GetRequiredService<MainWindowViewModel>();
         MainWindow window = TestHost.ShowMainWindow(services);
-        await PlaylistsTests.AddAndDownloadAsync(services, server);
+        await PlaylistsTests.AddAndDownloadAsync(services, server.Url);
         ChannelsPageViewModel page = services.GetRequiredService<ChannelsPageViewModel>();
         main.SelectedNavigationItem = page;
 
@@ -100,7 +100,7 @@ public class ChannelsTests
         await using var services = await TestHost.StartAsync();
         MainWindowViewModel main = services.GetRequiredService<MainWindowViewModel>();
         MainWindow window = TestHost.ShowMainWindow(services);
-        await PlaylistsTests.AddAndDownloadAsync(services, server);
+        await PlaylistsTests.AddAndDownloadAsync(services, server.Url);
         ChannelsPageViewModel page = services.GetRequiredService<ChannelsPageViewModel>();
         main.SelectedNavigationItem = page;
         page.AppSettings.ChannelsPage_SortProperty = "VideoQuality";

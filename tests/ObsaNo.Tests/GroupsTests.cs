@@ -51,7 +51,7 @@ public class GroupsTests
         await using var services = await TestHost.StartAsync();
         MainWindow window = TestHost.ShowMainWindow(services);
         ChannelsPageViewModel page = services.GetRequiredService<ChannelsPageViewModel>();
-        await PlaylistsTests.AddAndDownloadAsync(services, server);
+        await PlaylistsTests.AddAndDownloadAsync(services, server.Url);
         Assert.True(TestHost.Until(() => page.FilteredItems.Count == 12));
         IStore<ChannelGroup> groups = services.GetRequiredService<IStore<ChannelGroup>>();
 
@@ -76,7 +76,7 @@ public class GroupsTests
         await using var services = await TestHost.StartAsync();
         MainWindow window = TestHost.ShowMainWindow(services);
         ChannelsPageViewModel page = services.GetRequiredService<ChannelsPageViewModel>();
-        await PlaylistsTests.AddAndDownloadAsync(services, server);
+        await PlaylistsTests.AddAndDownloadAsync(services, server.Url);
         Assert.True(TestHost.Until(() => page.FilteredItems.Count == 12));
         ChannelGroupViewModel group = await GroupAsync(window, page, "Sports", "Sports");
 

@@ -26,7 +26,7 @@ public class PlayerTests
         await using var services = await TestHost.StartAsync();
         MainWindowViewModel main = services.GetRequiredService<MainWindowViewModel>();
         MainWindow window = TestHost.ShowMainWindow(services);
-        await PlaylistsTests.AddAndDownloadAsync(services, server);
+        await PlaylistsTests.AddAndDownloadAsync(services, server.Url);
         IStore<Channel> channels = services.GetRequiredService<IStore<Channel>>();
         int id = channels.Items.Items.Single(c => c.Url == "101").Id;
         var cache = services.GetRequiredService<ISerializableViewModelCache<ChannelViewModel>>();

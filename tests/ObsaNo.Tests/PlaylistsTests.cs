@@ -1,3 +1,5 @@
+using System.Net;
+using System.Net.Sockets;
 using System.Reactive.Linq;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
@@ -17,7 +19,7 @@ public class PlaylistsTests
 {
     /// <summary>Adds an Xtreme playlist through the editor, as the Add button does, and downloads its channels.</summary>
     internal static async Task<(ManagePlaylistsViewModel List, ManagePlaylistViewModel Editor)> AddAndDownloadAsync(
-        IServiceProvider services, StubServer server, string password = "demo")
+        IServiceProvider services, Uri source, string password = "demo")
     {
         services.GetRequiredService<PlaylistsPageViewModel>();
         ManagePlaylistsViewModel list = services.GetRequiredService<ManagePlaylistsViewModel>();
@@ -25,7 +27,7 @@ public class PlaylistsTests
         await list.AddPlaylistCommand.Execute();
         editor.Name = "Demo";
         editor.SourceType = PlaylistSourceType.Xtreme;
-        editor.Source = server.Url.ToString();
+        editor.Source = source.ToString();
         editor.Username = "demo";
         editor.Password = password;
         await editor.SaveCommand.Execute();
@@ -59,7 +61,7 @@ public class PlaylistsTests
         await using var services = await TestHost.StartAsync();
         IStore<Channel> channels = services.GetRequiredService<IStore<Channel>>();
 
-        var (list, editor) = await AddAndDownloadAsync(services, server);
+        var (list, editor) = await AddAndDownloadAsync(services, server.Url);
         Assert.Equal(12, channels.Items.Count);
         Assert.Equal(12, editor.ChannelCount);
 
@@ -71,12 +73,54 @@ public class PlaylistsTests
     }
 
     [AvaloniaFact]
+    public async Task AChannelListTheServerFailsIsNotTakenAsAnEmptyOne()
+    {
+        // Answers the login and the categories from the stand-in server's files, and the channel list with 500.
+        int port;
+        using (TcpListener probe = new(IPAddress.Loopback, 0))
+        {
+            probe.Start();
+            port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        }
+
+        using HttpListener listener = new();
+        listener.Prefixes.Add($"http://127.0.0.1:{port}/");
+        listener.Start();
+        _ = Task.Run(async () =>
+        {
+            while (listener.IsListening)
+            {
+                HttpListenerContext context = await listener.GetContextAsync();
+                string? file = context.Request.QueryString["action"] switch
+                {
+                    null => "MockAuthenticate.json",
+                    "get_live_categories" => "MockGetLiveCategories.json",
+                    _ => null
+                };
+                context.Response.StatusCode = file is null ? 500 : 200;
+                if (file is not null)
+                {
+                    await context.Response.OutputStream.WriteAsync(
+                        File.ReadAllBytes(Path.Combine(TestHost.RepositoryRoot, "stubs", "xtream", file)));
+                }
+
+                context.Response.Close();
+            }
+        });
+        await using var services = await TestHost.StartAsync();
+
+        await AddAndDownloadAsync(services, new Uri($"http://127.0.0.1:{port}"));
+
+        Assert.Null(services.GetRequiredService<IStore<Playlist>>().Items.Items.Single().DateChannelsLastUpdated);
+    }
+
+    [AvaloniaFact]
     public async Task RefusedCredentialsDownloadNothing()
     {
         using StubServer server = new();
         await using var services = await TestHost.StartAsync();
 
-        var (_, editor) = await AddAndDownloadAsync(services, server, password: "wrong");
+        var (_, editor) = await AddAndDownloadAsync(services, server.Url, password: "wrong");
 
         Assert.Equal(0, services.GetRequiredService<IStore<Channel>>().Items.Count);
         Assert.Equal(0, editor.ChannelCount);
@@ -89,7 +133,7 @@ public class PlaylistsTests
         using StubServer server = new();
         await using var services = await TestHost.StartAsync();
         IStore<Channel> channels = services.GetRequiredService<IStore<Channel>>();
-        var (list, editor) = await AddAndDownloadAsync(services, server);
+        var (list, editor) = await AddAndDownloadAsync(services, server.Url);
         int Id(string url) => channels.Items.Items.Single(c => c.Url == url).Id;
 
         await channels.UpdateAsync(Id("102"), c => c.Name = "Old Name");
@@ -110,7 +154,7 @@ public class PlaylistsTests
         using StubServer server = new();
         await using var services = await TestHost.StartAsync();
         MainWindow window = TestHost.ShowMainWindow(services);
-        var (list, editor) = await AddAndDownloadAsync(services, server);
+        var (list, editor) = await AddAndDownloadAsync(services, server.Url);
 
         await list.EditPlaylistCommand.Execute();
         editor.Name = "Renamed";

@@ -115,8 +115,7 @@ public class XtremeService : IXtremeService, IXtremeServiceInternal
 		catch (Exception ex)
 		{
 			_logger.LogError(ex, "Exception raised getting channels");
-
+			throw;
 		}
-		return default;
 	}
 }
