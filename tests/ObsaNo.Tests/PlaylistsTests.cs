@@ -9,6 +9,8 @@ using Microsoft.Extensions.DependencyInjection;
 using ObsaNo.DTO.Enums;
 using ObsaNo.DTO.Models.Entities;
 using ObsaNo.State.Interfaces;
+using ObsaNo.UI.Interfaces.Common;
+using ObsaNo.UI.ViewModels.Entities;
 using ObsaNo.UI.ViewModels.Manager;
 using ObsaNo.UI.ViewModels.Navigation.Pages;
 using ObsaNo.UI.Views;
@@ -58,7 +60,8 @@ public class PlaylistsTests
     public async Task DownloadingTwiceAddsTheServersChannelsOnce()
     {
         using StubServer server = new();
-        await using var services = await TestHost.StartAsync();
+        string folder = Directory.CreateTempSubdirectory("obsano").FullName;
+        await using var services = await TestHost.StartAsync(folder);
         IStore<Channel> channels = services.GetRequiredService<IStore<Channel>>();
 
         var (list, editor) = await AddAndDownloadAsync(services, server.Url);
@@ -70,6 +73,13 @@ public class PlaylistsTests
         Assert.Equal(12, editor.ChannelCount);
         Assert.Contains(channels.Items.Items, c => c.Name == "World News HD" && c.Url == "101" && c.PlaylistId == list.Playlists[0].Id);
         Assert.NotNull(list.Playlists[0].DateChannelsLastUpdated);
+
+        // Each channel is saved with its category's tag, which its view model lists on the next start.
+        int id = channels.Items.Items.Single(c => c.Url == "101").Id;
+        await using var restarted = await TestHost.StartAsync(folder);
+        var cache = restarted.GetRequiredService<ISerializableViewModelCache<ChannelViewModel>>();
+        Assert.True(TestHost.Until(() => cache.Items.Lookup(id) is { HasValue: true } found && found.Value.Tags.Count == 1));
+        Assert.Equal("News", cache.Items.Lookup(id).Value.Tags[0].Name);
     }
 
     [AvaloniaFact]

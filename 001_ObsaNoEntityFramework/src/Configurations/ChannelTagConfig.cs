@@ -12,7 +12,7 @@ public class ChannelTagConfig : IEntityTypeConfiguration<ChannelTag>
 
         builder
             .HasOne<Channel>(x => x.Channel)
-            .WithMany()
+            .WithMany(c => c.ChannelTags)
             .HasForeignKey(ct => ct.ChannelId);
 
         builder

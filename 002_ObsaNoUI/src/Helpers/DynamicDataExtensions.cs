@@ -1,7 +1,7 @@
 /*
  * Binds int-keyed DynamicData caches to read-only collections. One helper mirrors a whole cache,
- * one filters children by a parent's current Id, and one lists view models linked to a fixed
- * parent through a join cache.
+ * one filters children by a parent's current Id, and one lists view models linked to the latest
+ * parent id through a join cache.
  */
 using System.Collections.ObjectModel;
 using System.Linq.Expressions;
@@ -53,20 +53,20 @@ public static class DynamicDataExtensions
     }
 
     /// <summary>
-    /// Each join record whose left key equals parentId yields the view model found under its right
-    /// key; records with no such view model are dropped by the HasValue filter.
+    /// Each join record whose left key equals the latest parent id yields the view model found under
+    /// its right key; records with no such view model are dropped by the HasValue filter.
     /// </summary>
     public static IDisposable BindManyToMany<TViewModel, TJoinModel>(
         this IObservableCache<TViewModel, int> viewModelCache,
         IObservableCache<TJoinModel, int> joinModelCache,
-        int parentId,
+        IObservable<int> parentIds,
         Func<TJoinModel, int> leftKeyFilter,
         Func<TJoinModel, int> rightKeyFilter,
         out ReadOnlyObservableCollection<TViewModel> result)
         where TViewModel : IIdentifier
         where TJoinModel : IIdentifier
     {
-        return Observable.Return(parentId)
+        return parentIds
             .Select(id => viewModelCache
                 .Connect()
                 .RightJoin(

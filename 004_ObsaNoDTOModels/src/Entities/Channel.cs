@@ -13,4 +13,5 @@ public class Channel : IIdentifier
 	public VideoQuality VideoQuality { get; set; }
 	public Visibility Visibility { get; set; }
 	public int? ChannelGroupId { get; set; }
+	public List<ChannelTag> ChannelTags { get; set; } = [];
 }

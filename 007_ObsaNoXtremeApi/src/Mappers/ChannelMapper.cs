@@ -35,7 +35,12 @@ public class ChannelMapper : IChannelMapper
 		var entity = new ObsaNo.DTO.Models.Entities.Channel()
 		{
 			Name = channel.Name,
-			Url = channel.StreamId.ToString()
+			Url = channel.StreamId.ToString(),
+			// A channel whose category is listed is linked to that category's tag, which is saved
+			// with the channel.
+			ChannelTags = channel.CategoryId is not null && tagDict.TryGetValue(channel.CategoryId, out var tag)
+				? [new ChannelTag { Tag = tag }]
+				: []
 		};
 
 		return entity;

@@ -55,9 +55,9 @@ public partial class ChannelViewModel : ReactiveObject, ISerializableViewModel<C
         IStore<ChannelTag> channelTagStore, IStore<ChannelGroup> channelGroupStore)
     {
         // Tags comes from the tag cache and the channel-tag store, with each channel-tag row's
-        // ChannelId and TagId given as the join keys.
+        // ChannelId and TagId given as the join keys, following the Id that ParseModel sets.
         tagSerializableViewModelCache.Items.BindManyToMany(channelTagStore.Items,
-            this.Id,
+            this.WhenAnyValue(x => x.Id),
             ct => ct.ChannelId,
             ct => ct.TagId,
             out this._tags);
