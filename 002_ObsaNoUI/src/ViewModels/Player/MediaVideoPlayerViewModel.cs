@@ -123,10 +123,12 @@ public partial class MediaVideoPlayerViewModel : ViewModelBase
 
         var channelUri = _channelUrlBuilder.BuildChannelUrl(channelId);
 
-        // With no URI, the new channel becomes the playing channel but Source keeps its previous
-        // value.
+        // With no URI, the new channel becomes the playing channel and the previous stream stops.
         if (channelUri == null)
+        {
+            Source = null;
             return;
+        }
 
         IsVideoViewVisible = true;
         Source = channelUri;
