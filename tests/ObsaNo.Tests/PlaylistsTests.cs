@@ -1,5 +1,4 @@
 using System.Net;
-using System.Net.Sockets;
 using System.Reactive.Linq;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
@@ -86,13 +85,7 @@ public class PlaylistsTests
     public async Task AChannelListTheServerFailsIsNotTakenAsAnEmptyOne()
     {
         // Answers the login and the categories from the stand-in server's files, and the channel list with 500.
-        int port;
-        using (TcpListener probe = new(IPAddress.Loopback, 0))
-        {
-            probe.Start();
-            port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        }
-
+        int port = TestHost.FreePort();
         using HttpListener listener = new();
         listener.Prefixes.Add($"http://127.0.0.1:{port}/");
         listener.Start();

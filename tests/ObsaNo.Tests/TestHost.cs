@@ -86,6 +86,14 @@ public static class TestHost
         return true;
     }
 
+    /// <summary>A local port that nothing listens on.</summary>
+    public static int FreePort()
+    {
+        using TcpListener probe = new(IPAddress.Loopback, 0);
+        probe.Start();
+        return ((IPEndPoint)probe.LocalEndpoint).Port;
+    }
+
     private static string FindRoot()
     {
         DirectoryInfo? directory = new(AppContext.BaseDirectory);
@@ -105,12 +113,7 @@ public sealed class StubServer : IDisposable
 
     public StubServer()
     {
-        using (TcpListener probe = new(IPAddress.Loopback, 0))
-        {
-            probe.Start();
-            Port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        }
-
+        Port = TestHost.FreePort();
         _process = Process.Start(new ProcessStartInfo("python3",
             [Path.Combine(TestHost.RepositoryRoot, "stubs", "xtream", "server.py"), Port.ToString()])
         {
