@@ -6,18 +6,18 @@ namespace ObsaNo.Services;
 
 public class PlayerService : IPlayerService, IDisposable
 {
-    private readonly Subject<int> _play = new();
+    private readonly Subject<int> _changeChannelRequests = new();
 
     public void Dispose()
     {
-        _play.OnCompleted();
-        _play.Dispose();
+        _changeChannelRequests.OnCompleted();
+        _changeChannelRequests.Dispose();
     }
 
     public void ChangeChannel(int channelId)
     {
-        _play.OnNext(channelId);
+        _changeChannelRequests.OnNext(channelId);
     }
 
-    public IObservable<int> ChangeChannelRequests => _play;
+    public IObservable<int> ChangeChannelRequests => _changeChannelRequests;
 }

@@ -146,21 +146,21 @@ public class GenericRepository<TModel>(AppDbContext dbContext) : IRepository<TMo
         {
             // Loads the entity untracked, and attaching it as Modified makes the save write every
             // column. Returns null for an unknown id, and the entity is detached after saving.
-            var tracked = await _dbSet.AsNoTracking().FirstOrDefaultAsync(x => x.Id == id);
+            var model = await _dbSet.AsNoTracking().FirstOrDefaultAsync(x => x.Id == id);
             
-            if (tracked is null)
+            if (model is null)
                 return null;
             
-            updateAction(tracked);
-            _dbContext.Attach(tracked).State = EntityState.Modified;
+            updateAction(model);
+            _dbContext.Attach(model).State = EntityState.Modified;
 
             
             await _dbContext.SaveChangesAsync();
-            _dbContext.Entry(tracked).State = EntityState.Detached;
+            _dbContext.Entry(model).State = EntityState.Detached;
             
             
             
-            return tracked;
+            return model;
         }
         finally
         {

@@ -10,7 +10,7 @@ namespace ObsaNo.Media.Streaming;
 internal sealed class SegmentStore(SegmentFormat format, int windowSize = 6)
 {
     private readonly object _gate = new();
-    private readonly Dictionary<int, byte[]> _inits = new();
+    private readonly Dictionary<int, byte[]> _initSegments = new();
     private readonly List<(int Sequence, byte[] Data, double Duration, bool Discontinuity, int InitId)> _segments = [];
     private int _nextSequence;
     private int _nextInitId;
@@ -24,7 +24,7 @@ internal sealed class SegmentStore(SegmentFormat format, int windowSize = 6)
     {
         lock (_gate)
         {
-            _inits[_nextInitId] = data;
+            _initSegments[_nextInitId] = data;
             return _nextInitId++;
         }
     }
@@ -49,7 +49,7 @@ internal sealed class SegmentStore(SegmentFormat format, int windowSize = 6)
 
     public byte[]? GetInitSegment(int initId)
     {
-        lock (_gate) return _inits.GetValueOrDefault(initId);
+        lock (_gate) return _initSegments.GetValueOrDefault(initId);
     }
 
     /// <summary>The live media playlist over the current window.</summary>

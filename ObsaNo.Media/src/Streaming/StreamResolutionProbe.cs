@@ -117,8 +117,8 @@ public static class StreamResolutionProbe
                 if (parts.Length == 2 && int.TryParse(parts[1], out int h))
                     declaredHeight = Math.Max(declaredHeight, h);
             }
-            var bw = UpstreamHlsReader.ReadAttribute(lines[i], "BANDWIDTH");
-            long bandwidth = bw is not null && long.TryParse(bw, out long bwv) ? bwv : 0;
+            var declaredBandwidth = UpstreamHlsReader.ReadAttribute(lines[i], "BANDWIDTH");
+            long bandwidth = declaredBandwidth is not null && long.TryParse(declaredBandwidth, out long parsed) ? parsed : 0;
             if (bandwidth > bestBandwidth)
             {
                 bestBandwidth = bandwidth;
@@ -139,8 +139,8 @@ public static class StreamResolutionProbe
         if (playlist.HasInitSegment || playlist.Encrypted || playlist.Segments.Count == 0)
             return null;
         // The newest segment of the playlist.
-        var segment = playlist.Segments[^1].Uri;
-        return await ProbeAsync(segment, depth + 1, cancellationToken).ConfigureAwait(false);
+        var segmentUri = playlist.Segments[^1].Uri;
+        return await ProbeAsync(segmentUri, depth + 1, cancellationToken).ConfigureAwait(false);
     }
 
     /// Reads a UTF-8 HLS text document (bounded by <see cref="MaxPlaylistBytes"/>), starting

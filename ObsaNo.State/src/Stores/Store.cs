@@ -99,12 +99,12 @@ namespace ObsaNo.State.Stores
         public async Task BulkUpdateAsync(IEnumerable<int> ids, Action<UpdateSettersBuilder<TModel>> updateAction)
         {
             await _repository.BulkUpdateAsync(ids, updateAction);
-            var udatedModels = await _repository.FetchAsync(m =>
+            var updatedModels = await _repository.FetchAsync(m =>
                               ids.Contains(m.Id)
                           );
             _cache.Edit(cache =>
             {
-                cache.AddOrUpdate(udatedModels);
+                cache.AddOrUpdate(updatedModels);
             });
         }
 

@@ -60,8 +60,8 @@ public static class DynamicDataExtensions
         this IObservableCache<TViewModel, int> viewModelCache,
         IObservableCache<TJoinModel, int> joinModelCache,
         IObservable<int> parentIds,
-        Func<TJoinModel, int> leftKeyFilter,
-        Func<TJoinModel, int> rightKeyFilter,
+        Func<TJoinModel, int> leftKeySelector,
+        Func<TJoinModel, int> rightKeySelector,
         out ReadOnlyObservableCollection<TViewModel> result)
         where TViewModel : IIdentifier
         where TJoinModel : IIdentifier
@@ -72,8 +72,8 @@ public static class DynamicDataExtensions
                 .RightJoin(
                     joinModelCache
                         .Connect()
-                        .Filter(jm => leftKeyFilter(jm) == id),
-                    rightKeyFilter,
+                        .Filter(jm => leftKeySelector(jm) == id),
+                    rightKeySelector,
                     (optionalViewModel, _) => optionalViewModel)
                 .Filter(vm => vm.HasValue)
                 .Transform(vm => vm.Value))

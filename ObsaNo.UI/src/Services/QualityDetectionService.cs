@@ -135,19 +135,19 @@ public class QualityDetectionService : IQualityDetectionService
         {
             return false;
         }
-        int? resolution;
+        int? height;
         try
         {
-            resolution = await StreamResolutionProbe.ProbeVideoHeightAsync(channelUrl, cancellationToken);
+            height = await StreamResolutionProbe.ProbeVideoHeightAsync(channelUrl, cancellationToken);
             // No readable height counts as failed and leaves the stored quality unchanged.
-            if (resolution == null)
+            if (height == null)
             {
                 return false;
             }
             // The resolver maps the probed height to a quality value, which the store then writes
             // to that channel.
             DTO.Enums.VideoQuality quality = _videoQualityResolver.ResolveFromHeight(
-                (uint)resolution.Value);
+                (uint)height.Value);
             await _channelStore.UpdateAsync(channelId, channel => channel.VideoQuality = quality);
             return true;
         }

@@ -46,8 +46,8 @@ public partial class MainWindow : Window
     {
         // With no argument the state flips: FullScreen gives Normal, and any other state,
         // Maximized included, gives FullScreen.
-        var currentWindowState = windowState ?? GetNextWindowState(WindowState);
-        if (currentWindowState == WindowState.FullScreen)
+        var newWindowState = windowState ?? GetNextWindowState(WindowState);
+        if (newWindowState == WindowState.FullScreen)
         {
             // Column 0 with a span of 2 covers the menu column too, so the player fills the whole
             // window.
@@ -62,7 +62,7 @@ public partial class MainWindow : Window
             NavigationView.IsVisible = true;
         }
 
-        WindowState = currentWindowState;
+        WindowState = newWindowState;
     }
 
     private bool IsPlayerPage => NavigationView.SelectedItem is PlayerPageViewModel;

@@ -30,7 +30,7 @@ public class HttpXtremeApiDataFetcher : IXtremeApiDataFetcher
 		return await response.Content.ReadAsStringAsync(cancellationToken);
 	}
 
-	private string BuildPlayerApiRequest(XtremeApiActions xtremeApiActions, 
+	private string BuildPlayerApiRequest(XtremeApiActions xtremeApiAction, 
 		Uri baseUrl, 
 		string username, 
 		string password,
@@ -42,9 +42,9 @@ public class HttpXtremeApiDataFetcher : IXtremeApiDataFetcher
 			["password"] = password
 		};
 
-		if (xtremeApiActions != XtremeApiActions.Authenticate)
+		if (xtremeApiAction != XtremeApiActions.Authenticate)
 		{
-			queryParameters["action"] = xtremeApiActions.ToSnakeCase();
+			queryParameters["action"] = xtremeApiAction.ToSnakeCase();
 		}
 
 		if (additionalParameters != null)

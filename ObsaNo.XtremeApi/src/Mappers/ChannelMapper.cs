@@ -30,7 +30,7 @@ public class ChannelMapper : IChannelMapper
 		};
 	}
 
-	private ObsaNo.DTO.Models.Entities.Channel ToEntityChannel(IDictionary<string, Tag> tagDict, Channel channel)
+	private ObsaNo.DTO.Models.Entities.Channel ToEntityChannel(IDictionary<string, Tag> tagDictionary, Channel channel)
 	{
 		var entity = new ObsaNo.DTO.Models.Entities.Channel()
 		{
@@ -38,7 +38,7 @@ public class ChannelMapper : IChannelMapper
 			Url = channel.StreamId.ToString(),
 			// A channel whose category is listed is linked to that category's tag, which is saved
 			// with the channel.
-			ChannelTags = channel.CategoryId is not null && tagDict.TryGetValue(channel.CategoryId, out var tag)
+			ChannelTags = channel.CategoryId is not null && tagDictionary.TryGetValue(channel.CategoryId, out var tag)
 				? [new ChannelTag { Tag = tag }]
 				: []
 		};

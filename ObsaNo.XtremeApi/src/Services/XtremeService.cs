@@ -26,7 +26,7 @@ public class XtremeService : IXtremeService, IXtremeServiceInternal
 		PropertyNameCaseInsensitive = true
 	};
 
-	private List<string> allowedFormats;
+	private List<string> _allowedFormats;
 
 	public XtremeService(ILogger<XtremeService> logger, 
 		IXtremeApiDataFetcher xtremeApiDataFetcher, 
@@ -51,9 +51,9 @@ public class XtremeService : IXtremeService, IXtremeServiceInternal
 			throw new ArgumentException("Invalid base URL.", nameof(_baseUrl));
 		}
 
-		if (!allowedFormats.Contains(extension))
+		if (!_allowedFormats.Contains(extension))
 		{
-			throw new ArgumentException($"Invalid extension {extension}. Allowed formats are {string.Join(", ", allowedFormats)}", nameof(extension));
+			throw new ArgumentException($"Invalid extension {extension}. Allowed formats are {string.Join(", ", _allowedFormats)}", nameof(extension));
 		}
 
 		// Construct the relative path you want
@@ -68,7 +68,7 @@ public class XtremeService : IXtremeService, IXtremeServiceInternal
 		var response = await GetAsync<AuthenticationResponse>(XtremeApiActions.Authenticate, cancellationToken);
 		if (response != null)
 		{
-			allowedFormats = response.UserInfo.AllowedOutputFormats;
+			_allowedFormats = response.UserInfo.AllowedOutputFormats;
 		}
 		return response;
 	}
@@ -101,14 +101,14 @@ public class XtremeService : IXtremeService, IXtremeServiceInternal
 	{
 		try
 		{
-			var rawdata = await _xtremeApiDataFetcher.GetRawDataAsync(
+			var rawData = await _xtremeApiDataFetcher.GetRawDataAsync(
 				xtremeApiAction,
 				_baseUrl,
 				_username,
 				_password,
 				cancellationToken);
 
-			var result = JsonSerializer.Deserialize<T>(rawdata, _jsonSerializerOptions);
+			var result = JsonSerializer.Deserialize<T>(rawData, _jsonSerializerOptions);
 
 			return result;
 		}

@@ -201,12 +201,12 @@ public partial class ManagePlaylistViewModel : ViewModelBase
 				// or written.
 				if (SourceType == PlaylistSourceType.Xtreme)
 				{
-					var playlistService = await _xtremeServiceFactory.CreateAsync(new Uri(Source), Username, Password)
+					var xtremeService = await _xtremeServiceFactory.CreateAsync(new Uri(Source), Username, Password)
 						.ConfigureAwait(false);
 
-					if (playlistService is not null)
+					if (xtremeService is not null)
 					{
-						PlaylistFetcherResult result = await playlistService.GetChannelsAsync(cancellationToken);
+						PlaylistFetcherResult result = await xtremeService.GetChannelsAsync(cancellationToken);
 
 						List<Channel> savedChannels = _channelStore.Items.Items
 							.Where(x => x.PlaylistId == Id)

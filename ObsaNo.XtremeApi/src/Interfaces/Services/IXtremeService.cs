@@ -6,7 +6,7 @@ namespace ObsaNo.XtremeApi.Interfaces.Services;
 
 public interface IXtremeService
 {
-	Uri BuildStreamUri(int channelId, string extension);
+	Uri BuildStreamUri(int streamId, string extension);
 
 	Task<PlaylistFetcherResult> GetChannelsAsync(CancellationToken cancellationToken = default);
 }

@@ -227,10 +227,10 @@ public partial class ChannelsPageViewModel : ViewModelBase, INavigationPage
             .Throttle(TimeSpan.FromMilliseconds(200))
             .Select(args =>
             {
-                var (nullSafeSearchText, showHidden, listContent) = args;
+                var (searchText, showHidden, listContent) = args;
                 // Tokens come only from spaces, so "rock-music" stays one token even though '-'
                 // splits name words.
-                var tokens = nullSafeSearchText?.Split(' ', StringSplitOptions.RemoveEmptyEntries)
+                var tokens = searchText?.Split(' ', StringSplitOptions.RemoveEmptyEntries)
                              ?? Array.Empty<string>();
 
                 // No search - just filter by content and visibility

@@ -19,7 +19,7 @@ namespace ObsaNo.UI.Views.UserControls.Common
         /// Holds the enum type last listed, so UpdateEnumValues can skip rebuilding when the
         /// selection moves within the same type.
         /// </summary>
-        private Type EnumType;
+        private Type _enumType;
         public EnumComboBox()
         {
             // GetObservable emits the current value on subscription as well as each later change,
@@ -37,12 +37,12 @@ namespace ObsaNo.UI.Views.UserControls.Common
             }
 
             var currentEnumType = SelectedEnum.GetType();
-            if (EnumType == currentEnumType)
+            if (_enumType == currentEnumType)
             {
                 return;
             }
 
-            EnumType = currentEnumType;
+            _enumType = currentEnumType;
             // Each member is boxed as Enum and ordered by underlying value. For example,
             // DayOfWeek.Monday yields seven entries, from Sunday to Saturday.
             EnumValues = Enum.GetValues(currentEnumType).Cast<Enum>().ToList();
