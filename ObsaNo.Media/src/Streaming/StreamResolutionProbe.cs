@@ -197,10 +197,9 @@ public static class StreamResolutionProbe
             if (nalUnit.Length < 4) continue;
             try
             {
-                // NAL unit type 7 is the H.264 SPS, 33 the HEVC SPS.
-                if (kind == StreamKind.H264 && H264.NalType(nalUnit) == 7)
+                if (kind == StreamKind.H264 && H264.NalType(nalUnit) == H264.NalSps)
                     return Positive(H264.ParseSpsSize(nalUnit).Height);
-                if (kind == StreamKind.Hevc && Hevc.NalType(nalUnit) == 33)
+                if (kind == StreamKind.Hevc && Hevc.NalType(nalUnit) == Hevc.NalSps)
                     return Positive(Hevc.ParseSps(nalUnit).Height);
             }
             catch (Exception ex) when (ex is InvalidDataException or ArgumentOutOfRangeException)

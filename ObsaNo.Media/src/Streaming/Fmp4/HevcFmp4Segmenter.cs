@@ -120,14 +120,14 @@ internal sealed class HevcFmp4Segmenter : ILiveSegmenter
             int type = Hevc.NalType(nal);
             switch (type)
             {
-                case 35: continue;  // access unit delimiter
-                case 32: _vps = nal.ToArray(); continue;  // VPS
-                case 33:  // SPS
+                case Hevc.NalAud: continue;
+                case Hevc.NalVps: _vps = nal.ToArray(); continue;
+                case Hevc.NalSps:
                     if (_sps is not null && nal.SequenceEqual(_sps)) continue;
                     _sps = nal.ToArray();
                     _spsInfo = TryParseSps(_sps);
                     continue;
-                case 34: _pps = nal.ToArray(); continue;  // PPS
+                case Hevc.NalPps: _pps = nal.ToArray(); continue;
             }
 
             keyframe |= Hevc.IsKeyframe(type);
