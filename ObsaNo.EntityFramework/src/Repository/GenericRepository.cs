@@ -20,7 +20,6 @@ namespace ObsaNo.EntityFramework.Repository;
 
 public class GenericRepository<TModel>(AppDbContext dbContext) : IRepository<TModel> where TModel : class, IIdentifier
 {
-    #region Constructor
     private readonly AppDbContext _dbContext = dbContext;
     private readonly DbSet<TModel> _dbSet = dbContext.Set<TModel>();
 
@@ -28,7 +27,6 @@ public class GenericRepository<TModel>(AppDbContext dbContext) : IRepository<TMo
     /// One permit, so at most one locked method body runs at a time per instance.
     /// </summary>
     private readonly SemaphoreSlim _lock = new SemaphoreSlim(1, 1);
-    #endregion
 
 
     public async Task BulkCreateAsync(IEnumerable<TModel> models)
@@ -187,20 +185,17 @@ public class GenericRepository<TModel>(AppDbContext dbContext) : IRepository<TMo
             .Select(m => m.Id)
             .ToListAsync();
 
-        var deleted = await _dbSet
+        await _dbSet
             .Where(match)
             .ExecuteDeleteAsync();
 
-
-        {
-            _dbContext.ChangeTracker.Clear();
-            return deletedIds;
-        }
+        _dbContext.ChangeTracker.Clear();
+        return deletedIds;
     }
 
     public async Task<IReadOnlyList<TModel>> FetchAsync(Expression<Func<TModel, bool>> match = null)
     {
-        List<TModel> result = [];
+        List<TModel> result;
 
         // A null filter returns every row.
         if (match != null)

@@ -53,8 +53,6 @@ public class HttpXtremeApiDataFetcher : IXtremeApiDataFetcher
 				queryParameters[key] = value;
 		}
 
-		var fullUri = QueryHelpers.AddQueryString($"{baseUrl}player_api.php", queryParameters);
-		return fullUri;
-			
+		return QueryHelpers.AddQueryString($"{baseUrl}player_api.php", queryParameters);
 	}
 }

@@ -15,12 +15,11 @@ public class MockXtremeApiDataFetcher : IXtremeApiDataFetcher
 		var filePath = Path.Combine(
 			AppContext.BaseDirectory,
 			"Mock", "Data",
-			$"Mock{xtremeApiAction.ToString()}.json");
+			$"Mock{xtremeApiAction}.json");
 
 		await Task.Delay(TimeSpan.FromSeconds(2), cancellationToken);
 
 		// Asynchronously read the file content.
-		var jsonString = await File.ReadAllTextAsync(filePath, cancellationToken);
-		return jsonString;
+		return await File.ReadAllTextAsync(filePath, cancellationToken);
 	}
 }

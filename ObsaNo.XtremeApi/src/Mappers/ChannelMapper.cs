@@ -32,7 +32,7 @@ public class ChannelMapper : IChannelMapper
 
 	private ObsaNo.DTO.Models.Entities.Channel ToEntityChannel(IDictionary<string, Tag> tagDictionary, Channel channel)
 	{
-		var entity = new ObsaNo.DTO.Models.Entities.Channel()
+		return new ObsaNo.DTO.Models.Entities.Channel()
 		{
 			Name = channel.Name,
 			Url = channel.StreamId.ToString(),
@@ -42,7 +42,5 @@ public class ChannelMapper : IChannelMapper
 				? [new ChannelTag { Tag = tag }]
 				: []
 		};
-
-		return entity;
 	}
 }

@@ -80,8 +80,7 @@ public class XtremeService : IXtremeService, IXtremeServiceInternal
 
 		if (streams != null)
 		{
-			var fetchResult = _channelMapper.ParseChannels(streams, categories);
-			return new PlaylistFetcherResult() { Channels = fetchResult.Channels, Tags = fetchResult.Tags };
+			return _channelMapper.ParseChannels(streams, categories);
 		}
 
 		return new PlaylistFetcherResult() { Channels = [], Tags = [] };
@@ -108,9 +107,7 @@ public class XtremeService : IXtremeService, IXtremeServiceInternal
 				_password,
 				cancellationToken);
 
-			var result = JsonSerializer.Deserialize<T>(rawData, _jsonSerializerOptions);
-
-			return result;
+			return JsonSerializer.Deserialize<T>(rawData, _jsonSerializerOptions);
 		}
 		catch (Exception ex)
 		{

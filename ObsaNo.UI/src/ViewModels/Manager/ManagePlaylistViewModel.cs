@@ -210,7 +210,7 @@ public partial class ManagePlaylistViewModel : ViewModelBase
 
 						List<Channel> savedChannels = _channelStore.Items.Items
 							.Where(x => x.PlaylistId == Id)
-							.ToList() ?? [];
+							.ToList();
 
 						channelSyncResult = DetermineSyncResult(result.Channels, savedChannels);
 						await _playlistStore.UpdateAsync(Id, playlist => playlist.DateChannelsLastUpdated = DateTime.UtcNow);

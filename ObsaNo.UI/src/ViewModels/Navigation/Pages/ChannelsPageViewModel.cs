@@ -60,7 +60,6 @@ public partial class ChannelsPageViewModel : ViewModelBase, INavigationPage
     [Reactive]
     private ObservableCollection<IChannelListItem> _selectedItems = new();
 
-    private bool _canExecute = true;
     private bool _selectionRestored;
 
     public ChannelsPageViewModel(IAppInitializationService appInitializationService, IAppSettings appSettings,
@@ -282,13 +281,12 @@ public partial class ChannelsPageViewModel : ViewModelBase, INavigationPage
     /// </summary>
     private static bool ContentFilter(IChannelListItem item, ChannelListContent listContent)
     {
-        var match = listContent switch
+        return listContent switch
         {
             ChannelListContent.ChannelsOnly => !item.IsGroup,
             ChannelListContent.GroupsOnly => item.IsGroup,
             _ => true
         };
-        return match;
     }
 
     private static bool VisibilityFilter(ChannelViewModel channel, bool showHidden) => showHidden || channel.Visibility != Visibility.Hidden;

@@ -51,7 +51,6 @@ namespace ObsaNo.UI.Views.UserControls.Common
             set
             {
                 SetValue(IconProperty, value);
-                SetValue(IconProperty, value);
             }
         }
 
