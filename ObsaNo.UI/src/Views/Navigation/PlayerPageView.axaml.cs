@@ -12,7 +12,6 @@ namespace ObsaNo.UI.Views.Navigation
     using Avalonia.Data.Core.Plugins;
     using Avalonia.Markup.Xaml;
     using Avalonia.Media;
-    using global::Avalonia.Controls;
 
     public partial class PlayerPageView : UserControl
     {
